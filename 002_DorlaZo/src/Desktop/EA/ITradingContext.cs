@@ -1,0 +1,19 @@
+using System.Threading.Tasks;
+using DorlaZo.Desktop.Models;
+
+namespace DorlaZo.Desktop.EA;
+
+/// <summary>
+/// Trading context provided to EA for order management and market data access
+/// </summary>
+public interface ITradingContext
+{
+    Quote GetQuote(string symbol);
+    /// <summary>
+    /// Optional defaults are compiled into callers, so changing them has no effect until those
+    /// callers are rebuilt.
+    /// </summary>
+    Task<int> PlaceOrderAsync(string symbol, string type, double lots, double price = 0, double stopLoss = 0, double takeProfit = 0, string comment = "");
+    Task CloseOrderAsync(int ticket, double price = 0);
+    Task ModifyOrderAsync(int ticket, double stopLoss, double takeProfit, int trailingStop = 0);
+}

@@ -1,0 +1,6 @@
+namespace DorlaZo.Desktop.EA.Mql4;
+
+/// <summary>
+/// Record equality compares Name and Type, both case-sensitive ordinal.
+/// </summary>
+public record Param(string Name, string Type);

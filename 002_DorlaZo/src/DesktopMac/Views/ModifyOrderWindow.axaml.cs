@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using DorlaZo.Core.Models;
+
+namespace DorlaZo.DesktopMac.Views;
+
+public partial class ModifyOrderWindow : Window
+{
+    /// <summary>
+    /// Sets no DataContext; the compiled bindings expect a ModifyOrderViewModel.
+    /// </summary>
+    public ModifyOrderWindow() { InitializeComponent(); }
+}
