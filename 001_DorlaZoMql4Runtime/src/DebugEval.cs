@@ -494,7 +494,7 @@ namespace DorlaZo.Mql4Runtime
                 }
                 // An integer literal too large for int falls back to double and does not fail. For
                 // example, 3000000000 becomes 3e9.
-                return int.TryParse(tok, out int v) ? v : double.Parse(tok, CultureInfo.InvariantCulture);
+                return int.TryParse(tok, out int v) ? (object)v : double.Parse(tok, CultureInfo.InvariantCulture);
             }
 
             private object ParseIdentifier()

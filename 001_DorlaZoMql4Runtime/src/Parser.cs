@@ -11,6 +11,7 @@ public class Parser
     private readonly List<Token> _toks;
     private int _i;
     private readonly bool _recover;
+    private readonly List<VarDecl> _moreDecls = new();
 
     public List<CompileError> Errors { get; } = new();
 
@@ -63,6 +64,7 @@ public class Parser
             if (!_recover)
             {
                 decls.Add(ParseTopDecl());
+                decls.AddRange(_moreDecls);
                 continue;
             }
             int before = _i;
@@ -72,6 +74,7 @@ public class Parser
             try
             {
                 decls.Add(ParseTopDecl());
+                decls.AddRange(_moreDecls);
             }
             catch (ParseException pe)
             {
@@ -112,6 +115,7 @@ public class Parser
 
     private AstNode ParseTopDecl()
     {
+        _moreDecls.Clear();
         if (Check(TokenType.Kw_enum)) return ParseEnumDecl();
         if (Check(TokenType.Kw_struct)) return ParseStructDecl();
 
@@ -166,11 +170,12 @@ public class Parser
         }
         ExprNode? init = null;
         if (Match(TokenType.Assign)) init = ParseTernary();
-        // multi-var: type a, b;
+        // multi-var: type a, b; the names after the first are handed to ParseProgram
         while (Match(TokenType.Comma))
         {
-            Expect(TokenType.Ident, "identifier");
-            if (Match(TokenType.Assign)) ParseTernary();
+            var more = Expect(TokenType.Ident, "identifier").Text;
+            ExprNode? moreInit = Match(TokenType.Assign) ? ParseTernary() : null;
+            _moreDecls.Add(new VarDecl(more, typeTok.Text, moreInit, IsExtern: isExtern, Line: line, IsArray: false, ArraySize: null));
         }
         Expect(TokenType.Semi, ";");
         return new VarDecl(name, typeTok.Text, init, IsExtern: isExtern, Line: line, IsArray: isArray, ArraySize: arrSize);

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace DorlaZo.Desktop.EA.Mql4
+namespace DorlaZo.Mql4Runtime
 {
     /// <summary>Assignment like x = expr, x += expr.</summary>
     public record AssignExpr(ExprNode Target, string Op, ExprNode Value, int Line) : ExprNode(Line);
@@ -23,8 +23,17 @@ namespace DorlaZo.Desktop.EA.Mql4
 
     public record IndexExpr(ExprNode Target, ExprNode Index, int Line) : ExprNode(Line);
 
-    public class ParseException : Exception
-    {
-        public int Line { get; }
-    }
+    public record MemberExpr(ExprNode Target, string Field, int Line) : ExprNode(Line);
+
+    public record Ident(string Name, int Line) : ExprNode(Line);
+
+    public record IntLit(int Value, int Line) : ExprNode(Line);
+
+    public record DoubleLit(double Value, int Line) : ExprNode(Line);
+
+    public record StringLit(string Value, int Line) : ExprNode(Line);
+
+    public record BoolLit(bool Value, int Line) : ExprNode(Line);
+
+    public record NullLit(int Line) : ExprNode(Line);
 }

@@ -1,4 +1,4 @@
-namespace DorlaZo.Desktop.EA.Mql4;
+namespace DorlaZo.Mql4Runtime;
 
 /// <summary>
 /// Record equality compares Name and Type, both case-sensitive ordinal.

@@ -1,6 +1,6 @@
 using System;
 
-namespace DorlaZo.Desktop.EA.Mql4
+namespace DorlaZo.Mql4Runtime
 {
     public enum TokenType
     {
@@ -13,7 +13,7 @@ namespace DorlaZo.Desktop.EA.Mql4
         /// rather than identifiers.
         /// </summary>
         Kw_if, Kw_else, Kw_while, Kw_for, Kw_return, Kw_break, Kw_continue, Kw_true, Kw_false, Kw_NULL,
-        Kw_extern, Kw_static, Kw_input, Kw_const,
+        Kw_extern, Kw_static, Kw_input, Kw_const, Kw_struct, Kw_enum,
         // symbols
         LBrace, RBrace, LParen, RParen, LBracket, RBracket, Semi, Comma, Dot, Question, Colon,
         /// <summary>

@@ -1,4 +1,4 @@
-namespace DorlaZo.Desktop.EA.Mql4
+namespace DorlaZo.Mql4Runtime
 {
     /// <summary>
     /// Base of every expression node; Line takes part in equality.

@@ -1,4 +1,4 @@
-namespace DorlaZo.Desktop.EA.Mql4
+namespace DorlaZo.Mql4Runtime
 {
     public enum OpCode : byte
     {
@@ -18,5 +18,7 @@ namespace DorlaZo.Desktop.EA.Mql4
         RET, RET_VAL,
         POP, DUP,
         HALT,
+        LOAD_INDEX, STORE_INDEX, LOAD_FIELD, STORE_FIELD,
+        NEW_ARRAY, NEW_STRUCT, NEW_STRUCT_ARRAY,
     }
 }
