@@ -1,6 +1,7 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using DorlaZo.Desktop.Models;
+using DorlaZo.Mql4Runtime;
 
 namespace DorlaZo.Desktop.Services;
 
