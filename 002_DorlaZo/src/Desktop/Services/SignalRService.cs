@@ -127,30 +127,31 @@ public class SignalRService
     }
 
     /// <summary>Partial or full close. Pass lotsToClose for partial.</summary>
-    public async Task CloseOrderAsync(int ticket, double price, int slippage = 5, double? lotsToClose = null)
+    public async Task<Order?> CloseOrderAsync(int ticket, double price, int slippage = 5, double? lotsToClose = null)
     {
-        // Close and delete throw when disconnected, unlike subscribe, place and modify, which
+        // Close, delete and modify throw when disconnected, unlike subscribe and place, which
         // return without effect.
         if (_tradingHub?.State != HubConnectionState.Connected)
             throw new InvalidOperationException("Not connected to trading hub");
         // A null lotsToClose requests a full close.
-        await _tradingHub.InvokeAsync("CloseOrder", ticket, new { price, slippage, lotsToClose });
+        return await _tradingHub.InvokeAsync<Order?>("CloseOrder", ticket, new { price, slippage, lotsToClose });
     }
 
-    public async Task DeletePendingOrderAsync(int ticket)
+    public async Task<Order?> DeletePendingOrderAsync(int ticket)
     {
         if (_tradingHub?.State != HubConnectionState.Connected)
             throw new InvalidOperationException("Not connected to trading hub");
-        await _tradingHub.InvokeAsync("DeletePendingOrder", ticket);
+        return await _tradingHub.InvokeAsync<Order?>("DeletePendingOrder", ticket);
     }
 
-    public async Task ModifyOrderAsync(int ticket, double stopLoss, double takeProfit,
+    public async Task<Order?> ModifyOrderAsync(int ticket, double stopLoss, double takeProfit,
         double price = 0, int trailingStop = 0)
     {
         // Price defaults to 0 and trailingStop to 0, and both are sent to the server as given.
-        if (_tradingHub?.State == HubConnectionState.Connected)
-            await _tradingHub.InvokeAsync("ModifyOrder", ticket,
-                new { price, stopLoss, takeProfit, trailingStop });
+        if (_tradingHub?.State != HubConnectionState.Connected)
+            throw new InvalidOperationException("Not connected to trading hub");
+        return await _tradingHub.InvokeAsync<Order?>("ModifyOrder", ticket,
+            new { price, stopLoss, takeProfit, trailingStop });
     }
 
     public async Task DisconnectAsync()

@@ -177,10 +177,10 @@ public partial class ModifyOrderViewModel : ObservableObject
             // ("leave unchanged") rather than as a stop placed on the open price.
             double sl = (_order.StopLoss == 0 && StopLoss == _order.OpenPrice) ? 0 : StopLoss;
             double tp = (_order.TakeProfit == 0 && TakeProfit == _order.OpenPrice) ? 0 : TakeProfit;
-            await _signalR.ModifyOrderAsync(
+            await TradeRequest.SendAsync(_signalR, () => _signalR.ModifyOrderAsync(
                 _order.Ticket, sl, tp,
                 IsPending ? PendingPrice : 0,
-                TrailingStop);
+                TrailingStop));
             // The dialog closes only after the server call succeeds. On failure it stays open and
             // shows the error.
             Closed?.Invoke();

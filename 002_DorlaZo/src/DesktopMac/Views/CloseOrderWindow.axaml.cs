@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using DorlaZo.DesktopMac.ViewModels;
 
 namespace DorlaZo.DesktopMac.Views;
 
@@ -9,5 +10,11 @@ public partial class CloseOrderWindow : Window
     {
         // Loads the XAML layout, whose compiled bindings expect a CloseOrderViewModel DataContext.
         InitializeComponent();
+    }
+
+    public CloseOrderWindow(CloseOrderViewModel vm) : this()
+    {
+        DataContext = vm;
+        vm.Closed += Close;
     }
 }

@@ -18,5 +18,6 @@ public partial class EAWindow : Window
     public EAWindow()
     {
         InitializeComponent();
+        Opened += async (_, _) => await ((EAViewModel)DataContext!).LoadAsync();
     }
 }

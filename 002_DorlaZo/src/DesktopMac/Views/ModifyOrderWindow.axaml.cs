@@ -1,7 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using DorlaZo.Core.Models;
+using DorlaZo.DesktopMac.ViewModels;
 
 namespace DorlaZo.DesktopMac.Views;
 
@@ -11,4 +11,10 @@ public partial class ModifyOrderWindow : Window
     /// Sets no DataContext; the compiled bindings expect a ModifyOrderViewModel.
     /// </summary>
     public ModifyOrderWindow() { InitializeComponent(); }
+
+    public ModifyOrderWindow(ModifyOrderViewModel vm) : this()
+    {
+        DataContext = vm;
+        vm.Closed += Close;
+    }
 }

@@ -5,7 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using ZigZagTrader.Services;
+using DorlaZo.DesktopMac.ViewModels;
 
 namespace DorlaZo.DesktopMac.Views;
 
@@ -23,5 +23,11 @@ public partial class OrderEntryWindow : Window
     {
         // Loads the AXAML layout; without it the window stays empty.
         InitializeComponent();
+        Opened += async (_, _) =>
+        {
+            var vm = (OrderEntryViewModel)DataContext!;
+            vm.Closed += Close;
+            await vm.LoadAsync();
+        };
     }
 }
