@@ -44,6 +44,7 @@ namespace DorlaZo.DesktopMac {
             global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::DorlaZo.Desktop.Services.ApiService>(services);
             global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::DorlaZo.Desktop.Services.SignalRService>(services);
             global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::DorlaZo.Desktop.Services.EaStudioApi>(services);
+            global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::DorlaZo.Desktop.EA.ExpertAdvisorHost>(services);
             global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::DorlaZo.DesktopMac.ViewModels.LoginViewModel>(services);
             global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::DorlaZo.DesktopMac.ViewModels.MainViewModel>(services);
             // Services stays null until this line runs, so anything reading App.Services earlier,

@@ -83,7 +83,7 @@ public partial class EaStudioWindow : Window
     /// <summary>
     /// this() runs first, so the XAML is loaded and a fresh view model is set before syncing.
     /// </summary>
-    public EaStudioWindow(MainWindowViewModel main) : this()
+    public EaStudioWindow(MainViewModel main) : this()
     {
         if (DataContext is EaStudioViewModel vm)
         {

@@ -12,5 +12,9 @@ namespace DorlaZo.DesktopMac.Views
     /// </summary>
     public partial class MainWindow : Window
     {
+        public MainWindow()
+        {
+            InitializeComponent();
+        }
     }
 }

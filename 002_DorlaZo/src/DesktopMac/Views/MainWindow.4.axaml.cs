@@ -7,7 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
-using DorlaZo.DesktopMac.MockData;
 using DorlaZo.DesktopMac.ViewModels;
 
 namespace DorlaZo.DesktopMac.Views;

@@ -14,13 +14,11 @@ using Avalonia.Media;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.VisualTree;
-using DorlaZo.DesktopMac.Models;
 using Avalonia.Collections;
 using Avalonia.Controls.Presenters;
 using ScottPlot;
 using ScottPlot.Avalonia;
 using Color = ScottPlot.Color;
-using Pen = ScottPlot.Pen;
 using Microsoft.Extensions.DependencyInjection;
 using DorlaZo.DesktopMac.Services;
 using ScottPlot.Plottables;
@@ -37,9 +35,6 @@ using System.Text.Json.Serialization;
 using System.Net.Sockets;
 
 
-using BacktestResult = DorlaZo.DesktopMac.Models.BacktestResult;
-using TradeRecord = DorlaZo.DesktopMac.Models.TradeRecord;
-using SelectTextRangeEventArgs = AvaloniaEdit.Editing.SelectTextRangeEventArgs;
 
 
 namespace DorlaZo.DesktopMac.Views;

@@ -12,5 +12,9 @@ namespace DorlaZo.DesktopMac.Views.Controls
     /// </summary>
     public partial class BalancePanel : UserControl
     {
+        public BalancePanel()
+        {
+            InitializeComponent();
+        }
     }
 }

@@ -12,5 +12,9 @@ namespace DorlaZo.DesktopMac.Views.Controls
     /// </summary>
     public partial class PairNavigation : UserControl
     {
+        public PairNavigation()
+        {
+            InitializeComponent();
+        }
     }
 }

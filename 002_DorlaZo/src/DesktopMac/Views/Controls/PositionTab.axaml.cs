@@ -12,5 +12,9 @@ namespace DorlaZo.DesktopMac.Views.Controls
     /// </summary>
     public partial class PositionTab : UserControl
     {
+        public PositionTab()
+        {
+            InitializeComponent();
+        }
     }
 }

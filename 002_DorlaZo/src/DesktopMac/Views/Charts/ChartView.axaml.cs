@@ -1,0 +1,43 @@
+using System.Linq;
+using Avalonia.Controls;
+using Avalonia.Threading;
+using DorlaZo.DesktopMac.ViewModels;
+using ScottPlot;
+
+namespace DorlaZo.DesktopMac.Views.Charts;
+
+/// <summary>Candles of a <see cref="ChartViewModel"/>, redrawn whenever its bars change.</summary>
+public partial class ChartView : UserControl
+{
+    private ChartViewModel? _chart;
+
+    public ChartView()
+    {
+        InitializeComponent();
+        DataContextChanged += (_, _) =>
+        {
+            if (_chart is not null) _chart.BarsChanged -= OnBarsChanged;
+            _chart = DataContext as ChartViewModel;
+            if (_chart is not null) _chart.BarsChanged += OnBarsChanged;
+            OnBarsChanged();
+        };
+    }
+
+    private void OnBarsChanged() => Dispatcher.UIThread.Post(Render);
+
+    private void Render()
+    {
+        var plot = Plot.Plot;
+        plot.Clear();
+        if (_chart is { Bars.Count: > 0 } chart)
+        {
+            var span = ChartViewModel.Period(chart.Timeframe);
+            var candles = chart.Bars.Select(b => new OHLC(b.Open, b.High, b.Low, b.Close, b.Time, span)).ToList();
+            plot.Add.Candlestick(candles);
+            plot.Axes.DateTimeTicksBottom();
+            plot.Title($"{chart.Symbol} {chart.Timeframe}");
+            plot.Axes.AutoScale();
+        }
+        Plot.Refresh();
+    }
+}
