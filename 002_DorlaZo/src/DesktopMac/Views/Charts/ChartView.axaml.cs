@@ -32,9 +32,11 @@ public partial class ChartView : UserControl
         if (_chart is { Bars.Count: > 0 } chart)
         {
             var span = ChartViewModel.Period(chart.Timeframe);
-            var candles = chart.Bars.Select(b => new OHLC(b.Open, b.High, b.Low, b.Close, b.Time, span)).ToList();
-            plot.Add.Candlestick(candles);
-            plot.Axes.DateTimeTicksBottom();
+            var candles = chart.Candles.Select(b => new OHLC(b.Open, b.High, b.Low, b.Close, b.Time, span)).ToList();
+            // Renko and range bricks have no time spacing of their own: they are drawn one after another.
+            var plotted = plot.Add.Candlestick(candles);
+            plotted.Sequential = chart.ChartType is "Renko" or "Range";
+            if (!plotted.Sequential) plot.Axes.DateTimeTicksBottom();
             plot.Title($"{chart.Symbol} {chart.Timeframe}");
             plot.Axes.AutoScale();
         }
