@@ -1,0 +1,11 @@
+namespace BrokerServer;
+
+public static class MarketEndpoints
+{
+    public static void MapMarketEndpoints(this WebApplication app)
+    {
+        app.MapGet("/api/market/symbols", (Broker broker) => broker.SymbolInfos());
+        app.MapGet("/api/market/history/{symbol}/{tf}", (string symbol, string tf, int? limit, Broker broker) =>
+            broker.Bars(symbol, tf, limit ?? 500));
+    }
+}
