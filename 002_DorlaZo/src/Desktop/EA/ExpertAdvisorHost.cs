@@ -70,6 +70,8 @@ public class ExpertAdvisorHost
 {
     private readonly SignalRService _signalR;
     private readonly ApiService     _api;
+    private Account? _account;
+    private readonly ConcurrentDictionary<int, Order> _orders = new();
 
     public ObservableCollection<AttachedEaInfo> AttachedList { get; } = [];
     private readonly ConcurrentDictionary<string, IExpertAdvisor> _attached = new();
@@ -77,6 +79,12 @@ public class ExpertAdvisorHost
     public ExpertAdvisorHost(SignalRService signalR, ApiService api)
     {
         _signalR = signalR; _api = api;
+        _signalR.AccountSnapshot += a => _account = a;
+        _signalR.AccountUpdated += a => _account = a;
+        _signalR.OrdersSnapshot += os => { _orders.Clear(); foreach (var o in os) _orders[o.Ticket] = o; };
+        _signalR.OrderUpdated += o => _orders[o.Ticket] = o;
+        _signalR.OrderClosed += o => _orders.TryRemove(o.Ticket, out _);
+        _signalR.OrderDeleted += o => _orders.TryRemove(o.Ticket, out _);
     }
 
     public async Task AttachAsync(IExpertAdvisor ea)
@@ -88,7 +96,7 @@ public class ExpertAdvisorHost
         if (_attached.ContainsKey(key)) return;
         _attached[key] = ea;
         AttachedList.Add(new AttachedEaInfo(key, ea.Name, ea.Symbol, ea.Timeframe));
-        var ctx = new TradingContext(_signalR);
+        var ctx = new TradingContext(this);
         try { await ea.OnInitAsync(ctx); } catch { /* EA init failure shouldn't crash host */ }
     }
 
@@ -98,13 +106,13 @@ public class ExpertAdvisorHost
         // The loop runs backwards so RemoveAt does not shift entries it has yet to visit.
         for (int i = AttachedList.Count - 1; i >= 0; i--)
             if (AttachedList[i].Key == key) AttachedList.RemoveAt(i);
-        var ctx = new TradingContext(_signalR);
+        var ctx = new TradingContext(this);
         try { await ea.OnDeinitAsync(ctx); } catch { }
     }
 
     public async Task DispatchTickAsync(Quote quote)
     {
-        var ctx = new TradingContext(_signalR);
+        var ctx = new TradingContext(this);
         // Exceptions from one EA are swallowed so the other EAs still receive the tick.
         foreach (var (_, ea) in _attached)
             if (ea.Symbol == quote.Symbol)
@@ -113,7 +121,7 @@ public class ExpertAdvisorHost
 
     public async Task DispatchBarAsync(string symbol, string timeframe, Bar bar)
     {
-        var ctx = new TradingContext(_signalR);
+        var ctx = new TradingContext(this);
         foreach (var (_, ea) in _attached)
             if (ea.Symbol == symbol && ea.Timeframe == timeframe)
                 try { await ea.OnBarAsync(bar, ctx); } catch { }
@@ -121,8 +129,11 @@ public class ExpertAdvisorHost
 
     private class TradingContext : ITradingContext
     {
+        private readonly ExpertAdvisorHost _host;
         private readonly SignalRService _signalR;
-        public TradingContext(SignalRService signalR) => _signalR = signalR;
+        public TradingContext(ExpertAdvisorHost host) { _host = host; _signalR = host._signalR; }
+        public Account? Account => _host._account;
+        public IReadOnlyList<Order> OpenOrders => _host._orders.Values.OrderBy(o => o.Ticket).ToList();
         /// <summary>
         /// Always returns null, so EAs cannot read quotes through the host context.
         /// </summary>
@@ -130,18 +141,16 @@ public class ExpertAdvisorHost
         public async Task<int> PlaceOrderAsync(string symbol, string type, double lots,
             double price = 0, double stopLoss = 0, double takeProfit = 0, string comment = "")
         {
-            await _signalR.PlaceOrderAsync(new PlaceOrderRequest
+            var order = await _host._api.PlaceOrderAsync(new PlaceOrderRequest
             {
                 Symbol = symbol, Type = type, Lots = lots,
                 Price = price, StopLoss = stopLoss, TakeProfit = takeProfit,
                 Comment = string.IsNullOrEmpty(comment) ? "EA" : comment
             });
-            // Always returns 0 rather than a server ticket, so callers cannot track the order by
-            // this value.
-            return 0;
+            return order?.Ticket ?? -1;
         }
-        public Task CloseOrderAsync(int ticket, double price = 0) =>
-            _signalR.CloseOrderAsync(ticket, price);
+        public Task CloseOrderAsync(int ticket, double price = 0, double? lots = null) =>
+            _signalR.CloseOrderAsync(ticket, price, lotsToClose: lots);
         public Task ModifyOrderAsync(int ticket, double sl, double tp, int trailing = 0) =>
             _signalR.ModifyOrderAsync(ticket, sl, tp, 0, trailing);
     }

@@ -68,22 +68,25 @@ public class StrategyTester
                 RealizedPnL += pnl;
                 Trades.Add($"close {_open.Value.Type} @ {LastPrice:F5} pnl {pnl:F2}");
                 _open = null;
+                UnrealizedPnL = 0;
             }
             _open = (type, LastPrice, lots);
             Trades.Add($"open {type} {lots} @ {LastPrice:F5} ({comment})");
             // The returned ticket is the log length, not a stable order id.
             return Task.FromResult(Trades.Count);
         }
-        public Task CloseOrderAsync(int ticket, double price = 0)
+        public Task CloseOrderAsync(int ticket, double price = 0, double? lots = null)
         {
             if (_open != null)
             {
+                double closed = Math.Min(lots ?? _open.Value.Lots, _open.Value.Lots);
                 double pnl = (_open.Value.Type == "Buy"
                     ? LastPrice - _open.Value.Entry
-                    : _open.Value.Entry - LastPrice) * _open.Value.Lots * 100_000;
+                    : _open.Value.Entry - LastPrice) * closed * 100_000;
                 RealizedPnL += pnl;
                 Trades.Add($"close #{ticket} @ {LastPrice:F5} pnl {pnl:F2}");
-                _open = null;
+                _open = closed < _open.Value.Lots ? (_open.Value.Type, _open.Value.Entry, _open.Value.Lots - closed) : null;
+                UpdatePrice(LastPrice);
             }
             return Task.CompletedTask;
         }

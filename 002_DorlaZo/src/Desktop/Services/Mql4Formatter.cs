@@ -38,7 +38,7 @@ public static class Mql4Formatter
                 if (end < 0)
                 {
                     opensBlock = true;
-                    sb.Append(line[i..]);
+                    sb.Append(Put(line[i..]));
                     i = n;
                     break;
                 }
@@ -210,7 +210,8 @@ public static class Mql4Formatter
             string pre;
             if (t.K == Kind.Ph || t.K == Kind.Word || t.K == Kind.Num)
             {
-                role = t.K == Kind.Word && CONTROL_PAREN_KW.Contains(text) ? Role.Ctrlkw : Role.Operand;
+                // After "return" and "case" an operator is unary, as after a control keyword.
+                role = t.K == Kind.Word && (CONTROL_PAREN_KW.Contains(text) || text is "return" or "case") ? Role.Ctrlkw : Role.Operand;
                 // No space is added after "(", "[", "." or a prefix unary operator, nor at the
                 // start of the line. For example, "f(-x)" keeps "-x" together.
                 pre = prev == Role.None || prev == Role.Open || prev == Role.Dot || prev == Role.Preunop ? "" : " ";
@@ -313,7 +314,10 @@ public static class Mql4Formatter
                 continue;
             }
             var m = MaskLine(raw);
-            if (m.OpensBlock) { result.Add(raw.TrimEnd()); inBlock = true; blanks = 0; continue; }
+            // A line that is only the opening of a block comment stays verbatim; code before a "/*"
+            // is laid out like any other line.
+            if (m.OpensBlock && raw.TrimStart().StartsWith("/*")) { result.Add(raw.TrimEnd()); inBlock = true; blanks = 0; continue; }
+            inBlock = m.OpensBlock;
             // The masked text is used, so blank-line and "#" detection ignore comment content only
             // by its placeholder.
             var spaced = m.Text.Trim();

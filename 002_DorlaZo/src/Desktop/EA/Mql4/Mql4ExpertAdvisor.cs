@@ -12,6 +12,7 @@ public class Mql4ExpertAdvisor : IExpertAdvisor
 {
     private readonly Ea4Program _prog;
     private readonly VmContext _ctx;
+    private readonly List<EaBar> _bars = new();
     private Vm? _vm;
 
     public string Name { get; }
@@ -26,7 +27,7 @@ public class Mql4ExpertAdvisor : IExpertAdvisor
         Timeframe = timeframe;
         // The VM sees a copy of symbol and timeframe taken here, so later changes to Symbol or
         // Timeframe do not reach it.
-        _ctx = new VmContext { Symbol = symbol, Timeframe = timeframe };
+        _ctx = new VmContext { Symbol = symbol, Timeframe = timeframe, Bars = _bars };
     }
 
     public VmContext Context => _ctx;
@@ -34,6 +35,7 @@ public class Mql4ExpertAdvisor : IExpertAdvisor
     public async Task OnInitAsync(ITradingContext ctx)
     {
         _vm = new Vm(_prog, _ctx);
+        Sync(ctx);
         // Bridges are installed after the VM is built but before startup and init run, so script
         // code calling OrderSend there can already reach the backend.
         _ctx.PlaceOrderImpl = async (sym, op, lots, price, sl, tp, comment) =>
@@ -54,9 +56,9 @@ public class Mql4ExpertAdvisor : IExpertAdvisor
         };
         // Reports success whenever the backend call returns; a failure surfaces as an exception
         // instead of false.
-        _ctx.CloseOrderImpl = async (ticket, _, price) =>
+        _ctx.CloseOrderImpl = async (ticket, lots, price) =>
         {
-            await ctx.CloseOrderAsync(ticket, price);
+            await ctx.CloseOrderAsync(ticket, price, lots);
             return true;
         };
         _ctx.ModifyOrderImpl = async (ticket, _, sl, tp) =>
@@ -77,13 +79,38 @@ public class Mql4ExpertAdvisor : IExpertAdvisor
         _ctx.Bid    = quote.Bid;
         _ctx.Ask    = quote.Ask;
         _ctx.Digits = quote.Digits;
+        Sync(ctx);
         await _vm.RunTickAsync();
     }
 
     /// <summary>
-    /// Bars are not forwarded; the script is driven by ticks only.
+    /// Bars only extend the series the script reads (Bars, iClose, iMA…); the script is driven by
+    /// ticks only.
     /// </summary>
-    public Task OnBarAsync(Bar bar, ITradingContext ctx) => Task.CompletedTask;
+    public Task OnBarAsync(Bar bar, ITradingContext ctx)
+    {
+        _bars.Add(new EaBar(bar.Time, bar.Open, bar.High, bar.Low, bar.Close, bar.Volume));
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Copies the account figures and open orders the host reports into the VM's context.</summary>
+    private void Sync(ITradingContext ctx)
+    {
+        if (ctx.Account is { } a)
+        {
+            _ctx.AccountLogin = (int)a.Login;
+            _ctx.AccountBalance = a.Balance;
+            _ctx.AccountEquity = a.Equity;
+            _ctx.AccountMargin = a.Margin;
+            _ctx.AccountFreeMargin = a.FreeMargin;
+            _ctx.AccountLeverage = a.Leverage;
+        }
+        _ctx.OpenOrders = ctx.OpenOrders.Select(o => new EaOrder
+        {
+            Ticket = o.Ticket, Lots = o.Lots, OpenPrice = o.OpenPrice, ClosePrice = o.ClosePrice, Profit = o.Profit,
+            StopLoss = o.StopLoss, TakeProfit = o.TakeProfit, Type = o.Type, Symbol = o.Symbol, Comment = o.Comment,
+        }).ToList();
+    }
 
     public async Task OnDeinitAsync(ITradingContext ctx)
     {
