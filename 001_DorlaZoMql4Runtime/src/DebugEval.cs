@@ -83,7 +83,7 @@ namespace DorlaZo.Mql4Runtime
             }
         }
 
-        private static string Format(object v)
+        internal static string Format(object v)
         {
             switch (v)
             {
@@ -99,7 +99,7 @@ namespace DorlaZo.Mql4Runtime
             }
         }
 
-        private static string Infer(object v)
+        internal static string Infer(object v)
         {
             switch (v)
             {

@@ -1,0 +1,90 @@
+using DorlaZo.Mql4Runtime;
+
+namespace DorlaZo.Tests;
+
+public class VmTests
+{
+    private static async Task<(Vm Vm, List<string> Log)> Start(string src, VmContext? ctx = null)
+    {
+        ctx ??= new VmContext();
+        var log = new List<string>();
+        ctx.LogSink = (level, msg) => log.Add(level + " " + msg);
+        var vm = new Vm(CompilerTests.Compile(src), ctx);
+        await vm.RunStartupAsync();
+        await vm.RunInitAsync();
+        return (vm, log);
+    }
+
+    [Fact]
+    public async Task OnTickOrderSendGetsTheTicketAndPrintReachesLogSink()
+    {
+        var ctx = new VmContext { Symbol = "EURUSD", Ask = 1.2 };
+        var sent = new List<(string, int, double, double)>();
+        ctx.PlaceOrderImpl = (sym, op, lots, price, sl, tp, comment) => { sent.Add((sym, op, lots, price)); return Task.FromResult(4711); };
+        var (vm, log) = await Start("""
+            int ticket;
+            void OnTick() { ticket = OrderSend(Symbol(), OP_SELL, 0.1, Ask, 3, 0, 0, "t"); Print("ticket ", ticket); }
+            """, ctx);
+
+        await vm.RunTickAsync();
+
+        Assert.Equal([("EURUSD", 1, 0.1, 1.2)], sent);
+        Assert.Equal(["PRINT ticket 4711"], log);
+    }
+
+    [Fact]
+    public async Task LoopsArraysStructsStringJoinsAndUserFunctionsGiveMql4Results()
+    {
+        var (vm, log) = await Start("""
+            struct P { int x; double y; };
+            int a[5];
+            P pts[2];
+            P p;
+            string s = "n=";
+            double d;
+            int Fib(int n) { if (n < 2) return n; return Fib(n - 1) + Fib(n - 2); }
+            int start()
+            {
+               int i = 0;
+               while (i < 5) { a[i] = i * i; i++; }
+               int sum = 0;
+               for (int k = 0; k < ArraySize(a); k++) { if (k == 1) continue; if (k == 4) break; sum += a[k]; }
+               p.x = 7.9;
+               p.y = p.x / 2;
+               pts[1].y = 2.5;
+               d = 7 / 2.0;
+               Print(s + sum + " " + Fib(10) + " " + p.x + " " + p.y + " " + pts[1].y + " " + d + " " + (7 % 3) + " " + (1 < 2) + " " + (i > 2 && i < 5));
+               return 0;
+            }
+            """);
+
+        await vm.RunTickAsync();
+
+        Assert.Equal(["PRINT n=13 55 7 3 2.5 3.5 1 true false"], log);
+    }
+
+    [Fact]
+    public async Task IndicatorSetIndexValueFillsPlots()
+    {
+        var ctx = new VmContext { Bars = [new EaBar(DateTime.UtcNow, 1, 1, 1, 1.25, 10)] };
+        var (vm, _) = await Start("int OnCalculate(int rates_total) { SetIndexValue(1, Close[0] * 2 + rates_total); return 0; }", ctx);
+        ctx.ResetPlots();
+
+        await vm.RunTickAsync();
+
+        Assert.Equal(2.5, ctx.Plots[1]);
+        Assert.Equal([false, true], ctx.PlotSet.Take(2));
+    }
+
+    [Fact]
+    public async Task DivisionByZeroAndIndexErrorReportTheirLine()
+    {
+        var (div, _) = await Start("int start()\n{\n   int z = 0;\n   int q = 5 / z;\n   return q;\n}");
+        var e = await Assert.ThrowsAsync<InvalidOperationException>(div.RunTickAsync);
+        Assert.Contains("line 4", e.Message);
+
+        var (idx, _) = await Start("int start()\n{\n   int n = 3;\n   n[1] = 2;\n   return n;\n}");
+        e = await Assert.ThrowsAsync<InvalidOperationException>(idx.RunTickAsync);
+        Assert.Contains("line 4", e.Message);
+    }
+}
