@@ -27,7 +27,7 @@ public partial class EAViewModel : ObservableObject
     public ObservableCollection<string> Symbols { get; } = new();
     public string[] Timeframes { get; } = { "M1", "M5", "M15", "M30", "H1", "H4", "D1" };
 
-    [ObservableProperty] private string _selectedStrategy = MaCrossover;
+    [ObservableProperty] private string? _selectedStrategy;
     [ObservableProperty] private string? _selectedSymbol;
     [ObservableProperty] private string _selectedTimeframe = "M5";
     [ObservableProperty] private int _fastMaPeriod = 9;
@@ -48,6 +48,7 @@ public partial class EAViewModel : ObservableObject
     {
         AvailableStrategies.Add(MaCrossover);
         foreach (var name in _storage.ListNames()) AvailableStrategies.Add(name);
+        SelectedStrategy ??= MaCrossover;
         foreach (var s in await _api.GetSymbolsAsync()) Symbols.Add(s.Name);
         SelectedSymbol ??= Symbols.FirstOrDefault();
     }
@@ -58,8 +59,8 @@ public partial class EAViewModel : ObservableObject
         if (SelectedSymbol is not { } symbol) { StatusText = "Choose a symbol."; return null; }
         if (FastMaPeriod >= SlowMaPeriod) { StatusText = "The fast MA period must be below the slow one."; return null; }
         if (Lots <= 0) { StatusText = "Lots must be above 0."; return null; }
-        return SelectedStrategy != MaCrossover && _storage.Load(SelectedStrategy) is { } program
-            ? new Mql4ExpertAdvisor(program, SelectedStrategy, symbol, SelectedTimeframe)
+        return SelectedStrategy is { } name && name != MaCrossover && _storage.Load(name) is { } program
+            ? new Mql4ExpertAdvisor(program, name, symbol, SelectedTimeframe)
             : new MovingAverageCrossoverEA(symbol, SelectedTimeframe, FastMaPeriod, SlowMaPeriod, Lots);
     }
 

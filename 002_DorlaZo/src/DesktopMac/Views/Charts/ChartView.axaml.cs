@@ -36,7 +36,8 @@ public partial class ChartView : UserControl
             // Renko and range bricks have no time spacing of their own: they are drawn one after another.
             var plotted = plot.Add.Candlestick(candles);
             plotted.Sequential = chart.ChartType is "Renko" or "Range";
-            if (!plotted.Sequential) plot.Axes.DateTimeTicksBottom();
+            if (plotted.Sequential) plot.Axes.NumericTicksBottom();
+            else plot.Axes.DateTimeTicksBottom();
             plot.Title($"{chart.Symbol} {chart.Timeframe}");
             plot.Axes.AutoScale();
         }
