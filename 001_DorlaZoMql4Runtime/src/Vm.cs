@@ -92,7 +92,7 @@ public class Vm
                     case OpCode.STORE_LOCAL: f.Locals[U16(f)] = Pop(); break;
                     case OpCode.LOAD_GLOBAL: Push(_globals[U16(f)]); break;
                     case OpCode.STORE_GLOBAL: { int s = U16(f); _globals[s] = Coerce(Pop(), _globalTypes[s]); break; }
-                    case OpCode.NEG: { var a = Pop(); Push(a is double d ? -d : -I(a)); break; }
+                    case OpCode.NEG: { var a = Pop(); Push(a is double d ? -d : (object)-I(a)); break; }
                     case OpCode.NOT: Push(!Truthy(Pop())); break;
                     case OpCode.BNOT: Push(~I(Pop())); break;
                     case OpCode.DUP: Push(_ops[^1]); break;
@@ -174,14 +174,14 @@ public class Vm
         }
     }
 
-    /// <summary>Pops argc arguments into the new frame's first slots; missing parameters keep the default (null).</summary>
+    /// <summary>Pops argc arguments into the parameter slots; missing parameters keep the default (null).</summary>
     private Frame Enter(Ea4Function fn, int argc)
     {
-        var locals = new object?[Math.Max(fn.LocalCount, fn.ParamCount)];
+        var locals = new object?[fn.LocalCount];
         for (int i = argc - 1; i >= 0; i--)
         {
             var v = Pop();
-            if (i < locals.Length) locals[i] = v;
+            if (i < fn.ParamCount) locals[i] = v;
         }
         var f = new Frame(fn, locals, _ops.Count);
         _frames.Add(f);

@@ -53,14 +53,14 @@ public class VmTests
                p.y = p.x / 2;
                pts[1].y = 2.5;
                d = 7 / 2.0;
-               Print(s + sum + " " + Fib(10) + " " + p.x + " " + p.y + " " + pts[1].y + " " + d + " " + (7 % 3) + " " + (1 < 2) + " " + (i > 2 && i < 5));
+               Print(s + sum + " " + Fib(10) + " " + p.x + " " + p.y + " " + pts[1].y + " " + d + " " + (7 % 3) + " " + (1 < 2) + " " + (i > 2 && i < 5) + " " + (-7 / 2));
                return 0;
             }
             """);
 
         await vm.RunTickAsync();
 
-        Assert.Equal(["PRINT n=13 55 7 3 2.5 3.5 1 true false"], log);
+        Assert.Equal(["PRINT n=13 55 7 3 2.5 3.5 1 true false -3"], log);
     }
 
     [Fact]
@@ -86,5 +86,67 @@ public class VmTests
         var (idx, _) = await Start("int start()\n{\n   int n = 3;\n   n[1] = 2;\n   return n;\n}");
         e = await Assert.ThrowsAsync<InvalidOperationException>(idx.RunTickAsync);
         Assert.Contains("line 4", e.Message);
+    }
+
+    private const string LoopEa = """
+        int n;
+        int Add(int v)
+        {
+           return n + v;
+        }
+        int start()
+        {
+           for (int i = 0; i < 3; i++)
+              n = Add(i);
+           return 0;
+        }
+        """;
+
+    private static (VmDebugger Dbg, SemaphoreSlim Paused, Task Run) Debug(string src, int line, string? condition)
+    {
+        var vm = new Vm(CompilerTests.Compile(src), new VmContext());
+        var dbg = new VmDebugger();
+        dbg.Breakpoints[line] = condition;
+        var paused = new SemaphoreSlim(0);
+        dbg.Paused += () => paused.Release();
+        vm.Debugger = dbg;
+        return (dbg, paused, Task.Run(async () => { await vm.RunStartupAsync(); await vm.RunTickAsync(); }));
+    }
+
+    [Fact]
+    public async Task BreakpointPausesOnItsLineAndStepsMoveOn()
+    {
+        var (dbg, paused, run) = Debug(LoopEa, 9, null);
+        var lines = new List<int>();
+        async Task Step(Action resume) { resume(); Assert.True(await paused.WaitAsync(5000)); lines.Add(dbg.CurrentLine); }
+
+        await Step(() => { });
+        Assert.True(dbg.IsPaused);
+        Assert.Equal(("start", 0), (dbg.Frames[0].Function, dbg.Scope(0)["i"]));
+        await Step(() => dbg.Resume("into"));
+        Assert.Equal(["Add", "start"], dbg.Frames.Select(f => f.Function));
+        Assert.Contains(dbg.Frames[0].Variables, v => v.Name == "v" && v.Scope == "local" && v.Value == "0");
+        await Step(() => dbg.Resume("out"));
+        await Step(() => dbg.Resume("over"));
+        await Step(() => dbg.Resume("over"));
+        lock (dbg.Breakpoints) dbg.Breakpoints.Clear();
+        await Step(() => dbg.RunTo(10));
+        Assert.Equal([9, 4, 8, 9, 8, 10], lines);
+        Assert.Equal(3, dbg.Scope(0)["n"]);
+
+        dbg.Stop();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+    }
+
+    [Fact]
+    public async Task ConditionalBreakpointPausesOnlyWhenItsConditionHolds()
+    {
+        var (dbg, paused, run) = Debug(LoopEa, 9, "i == 2");
+
+        Assert.True(await paused.WaitAsync(5000));
+        Assert.Equal((9, 2), (dbg.CurrentLine, dbg.Scope(0)["i"]));
+        dbg.Resume("continue");
+        await run.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal(0, paused.CurrentCount);
     }
 }
