@@ -18,6 +18,7 @@ public class Program
         var builder = WebApplication.CreateBuilder(args);
         if (builder.Configuration["urls"] is null) builder.WebHost.UseUrls("http://localhost:5000");
         builder.Services.AddSingleton<Broker>();
+        builder.Services.AddSingleton<EaStore>();
         builder.Services.AddHostedService<BrokerEvents>();
         builder.Services.AddSignalR();
         builder.Services.AddAuthentication(TokenAuthHandler.Name)
@@ -40,6 +41,7 @@ public class Program
         app.MapAuthEndpoints();
         app.MapTradingEndpoints();
         app.MapMarketEndpoints();
+        app.MapEaEndpoints();
         app.MapHub<QuotesHub>("/hubs/quotes");
         app.MapHub<TradingHub>("/hubs/trading");
         return app;

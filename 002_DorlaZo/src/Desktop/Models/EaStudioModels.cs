@@ -34,6 +34,8 @@ public class EaBacktestResponse
 {
     public double[] Equity { get; set; } = [];
     public int Trades { get; set; }
+    /// <summary>The closed trades; Trades counts them.</summary>
+    public List<Order> Orders { get; set; } = [];
     public double FinalBalance { get; set; }
     public List<EaLogLine> Log { get; set; } = [];
 }

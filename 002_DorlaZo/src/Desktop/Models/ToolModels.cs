@@ -30,6 +30,7 @@ public class EaDto
     public int Id { get; set; }
     public string Name { get; set; } = "";
     public string Source { get; set; } = "";
+    public bool Compiles { get; set; }
 }
 
 public class HostedEaDto
