@@ -213,6 +213,16 @@ public class Broker
         }
     }
 
+    /// <summary>Pays `amount` into the balance (out of it when negative).</summary>
+    public void Transfer(long login, double amount)
+    {
+        lock (_gate)
+        {
+            State(login).Balance += amount;
+            AccountChanged?.Invoke(Account(login));
+        }
+    }
+
     /// <summary>Open positions and pending orders.</summary>
     public List<Order> OpenOrders(long login)
     {

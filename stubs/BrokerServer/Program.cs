@@ -1,8 +1,9 @@
 // A stand-in for the broker's backend, which is not part of this repository: the REST API under
 // /api and the SignalR hubs /hubs/quotes and /hubs/trading that the terminal's ApiService and
 // SignalRService talk to. Its state lives in memory (Broker), seeded at start with a demo account
-// (login 10001, password "demo") and a few FX symbols whose prices follow a random walk; every
-// answer is computed from that state. It listens on http://localhost:5000 unless --urls says
+// (login 10001, password "demo") and a few FX symbols whose prices follow a random walk, PAMM
+// funds, and copy-trading leaders (logins 20001-20003, password "leader"); every answer is
+// computed from that state. It listens on http://localhost:5000 unless --urls says
 // otherwise. Each area maps its endpoints through one extension method below.
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Diagnostics;
@@ -42,6 +43,10 @@ public class Program
         app.MapTradingEndpoints();
         app.MapMarketEndpoints();
         app.MapEaEndpoints();
+        app.MapHostedEaEndpoints();
+        app.MapCustomIndicatorEndpoints();
+        app.MapPammEndpoints();
+        app.MapCopyTradingEndpoints();
         app.MapHub<QuotesHub>("/hubs/quotes");
         app.MapHub<TradingHub>("/hubs/trading");
         return app;
