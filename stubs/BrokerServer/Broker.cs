@@ -245,7 +245,8 @@ public class Broker
             var o = new Order
             {
                 Ticket = _nextTicket++, Symbol = s.Name, Type = req.Type, Lots = req.Lots, OpenPrice = price,
-                StopLoss = req.StopLoss, TakeProfit = req.TakeProfit, Comment = req.Comment, OpenTime = DateTime.UtcNow
+                StopLoss = Math.Round(req.StopLoss, s.Digits), TakeProfit = Math.Round(req.TakeProfit, s.Digits),
+                Comment = req.Comment, OpenTime = DateTime.UtcNow
             };
             a.Open.Add(o);
             OrderChanged?.Invoke(login, "opened", Copy(o));
@@ -266,7 +267,8 @@ public class Broker
             double open = pending && price > 0 ? Math.Round(price, q.Digits) : o.OpenPrice;
             if (pending) CheckPendingPrice(o.Type, open, q);
             CheckStops(o.Type, pending ? open : o.Type == "Buy" ? q.Bid : q.Ask, stopLoss, takeProfit);
-            (o.OpenPrice, o.StopLoss, o.TakeProfit, o.TrailingStop) = (open, stopLoss, takeProfit, trailingStop);
+            (o.OpenPrice, o.StopLoss, o.TakeProfit, o.TrailingStop) =
+                (open, Math.Round(stopLoss, q.Digits), Math.Round(takeProfit, q.Digits), trailingStop);
             OrderChanged?.Invoke(login, "modified", Copy(o));
             AccountChanged?.Invoke(Account(login));
             return Copy(o);
