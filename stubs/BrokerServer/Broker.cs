@@ -213,6 +213,20 @@ public class Broker
         }
     }
 
+    /// <summary>Adds `amount` (negative: takes it) to the balance; refused when the free margin does not cover it.</summary>
+    public Account Credit(long login, double amount)
+    {
+        lock (_gate)
+        {
+            double free = Account(login).FreeMargin;
+            if (free + amount < 0) throw new TradeException($"Not enough money: free margin {free:F2}");
+            State(login).Balance += amount;
+            var account = Account(login);
+            AccountChanged?.Invoke(account);
+            return account;
+        }
+    }
+
     /// <summary>Open positions and pending orders.</summary>
     public List<Order> OpenOrders(long login)
     {
