@@ -1,3 +1,4 @@
+using BrokerServer;
 using DorlaZo.Desktop.EA;
 using DorlaZo.Desktop.EA.Mql4;
 using DorlaZo.Desktop.Models;
@@ -37,19 +38,20 @@ public class DesktopTests
         }
     }
 
+    internal const string HalfEa = """
+        int ticket = -1;
+        void OnTick()
+        {
+           if (OrdersTotal() == 0) { ticket = OrderSend(Symbol(), OP_BUY, 0.2, Ask, 3, 0, 0, "half"); return; }
+           if (OrderSelect(0, SELECT_BY_POS)) OrderClose(ticket, OrderLots() / 2, Bid, 3);
+           Print(AccountBalance(), " ", Close[0]);
+        }
+        """;
+
     [Fact]
     public async Task Mql4EaSendsAnOrderOnATickAndClosesHalfOfIt()
     {
-        var prog = Mql4ExpertAdvisor.CompileSource("""
-            int ticket = -1;
-            void OnTick()
-            {
-               if (OrdersTotal() == 0) { ticket = OrderSend(Symbol(), OP_BUY, 0.2, Ask, 3, 0, 0, "half"); return; }
-               if (OrderSelect(0, SELECT_BY_POS)) OrderClose(ticket, OrderLots() / 2, Bid, 3);
-               Print(AccountBalance(), " ", Close[0]);
-            }
-            """);
-        var ea = new Mql4ExpertAdvisor(prog, "Half", "EURUSD", "H1");
+        var ea = new Mql4ExpertAdvisor(Mql4ExpertAdvisor.CompileSource(HalfEa), "Half", "EURUSD", "H1");
         var log = new List<string>();
         ea.Context.LogSink = (_, msg) => log.Add(msg);
         var ctx = new TestContext();
@@ -107,5 +109,49 @@ public class DesktopTests
             }
 
             """.Replace("\r\n", "\n"), Mql4Formatter.Format(src));
+    }
+}
+
+public class DesktopServerTests(ServerFixture server) : IClassFixture<ServerFixture>
+{
+    [Fact]
+    public async Task HostedMql4EaGetsTheServersTicketAndItsHalfCloseReachesTheServer()
+    {
+        var host = new ExpertAdvisorHost(server.SignalR, server.Api);
+        var ea = new Mql4ExpertAdvisor(Mql4ExpertAdvisor.CompileSource(DesktopTests.HalfEa), "Half", "EURUSD", "H1");
+        await host.AttachAsync(ea);
+        Task Tick() => host.DispatchTickAsync(server.Broker.Quote("EURUSD"));
+        Action<Action<Order>> add = h => server.SignalR.OrderUpdated += h, remove = h => server.SignalR.OrderUpdated -= h;
+
+        var opened = await ServerFixture.Next(add, remove, o => o.Comment == "half", Tick);
+        var rest = await ServerFixture.Next(add, remove, o => o.Ticket == opened.Ticket && o.Lots < 0.2, Tick);
+
+        Assert.Equal(opened.Ticket, ea.Context.OpenOrders.Single().Ticket);
+        Assert.Equal(0.1, rest.Lots, 6);
+    }
+
+    [Fact]
+    public async Task StrategyTesterCountsAPositionClosedAtTheEndOnce()
+    {
+        var ea = new BuyThenCloseAtDeinit();
+        var result = await new StrategyTester(server.Api).RunAsync(ea, 50);
+        Assert.NotEqual(ea.First, ea.Last);
+        Assert.Equal(10_000 + (ea.Last - ea.First) * 100_000, result.EndBalance, 6);
+    }
+
+    private sealed class BuyThenCloseAtDeinit : IExpertAdvisor
+    {
+        public double First, Last;
+        public string Name => "BuyThenClose";
+        public string Symbol => "EURUSD";
+        public string Timeframe => "H1";
+        public Task OnInitAsync(ITradingContext ctx) => Task.CompletedTask;
+        public Task OnTickAsync(Quote quote, ITradingContext ctx) => Task.CompletedTask;
+        public async Task OnBarAsync(Bar bar, ITradingContext ctx)
+        {
+            if (First == 0) { First = bar.Close; await ctx.PlaceOrderAsync(Symbol, "Buy", 1); }
+            Last = bar.Close;
+        }
+        public Task OnDeinitAsync(ITradingContext ctx) => ctx.CloseOrderAsync(1);
     }
 }
