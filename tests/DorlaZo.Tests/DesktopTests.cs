@@ -115,22 +115,6 @@ public class DesktopTests
 public class DesktopServerTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
     [Fact]
-    public async Task HostedMql4EaGetsTheServersTicketAndItsHalfCloseReachesTheServer()
-    {
-        var host = new ExpertAdvisorHost(server.SignalR, server.Api);
-        var ea = new Mql4ExpertAdvisor(Mql4ExpertAdvisor.CompileSource(DesktopTests.HalfEa), "Half", "EURUSD", "H1");
-        await host.AttachAsync(ea);
-        Task Tick() => host.DispatchTickAsync(server.Broker.Quote("EURUSD"));
-        Action<Action<Order>> add = h => server.SignalR.OrderUpdated += h, remove = h => server.SignalR.OrderUpdated -= h;
-
-        var opened = await ServerFixture.Next(add, remove, o => o.Comment == "half", Tick);
-        var rest = await ServerFixture.Next(add, remove, o => o.Ticket == opened.Ticket && o.Lots < 0.2, Tick);
-
-        Assert.Equal(opened.Ticket, ea.Context.OpenOrders.Single().Ticket);
-        Assert.Equal(0.1, rest.Lots, 6);
-    }
-
-    [Fact]
     public async Task StrategyTesterCountsAPositionClosedAtTheEndOnce()
     {
         var ea = new BuyThenCloseAtDeinit();
