@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DorlaZo.Desktop.EA;
@@ -67,7 +68,9 @@ public partial class MainViewModel : ObservableObject
     /// <summary>After sign-in: the server's symbols as tabs, the account's balance, live quotes.</summary>
     public async Task LoadAsync(long login)
     {
-        _ui = SynchronizationContext.Current;
+        // Hub events come on other threads; the window's bindings need them on the UI thread.
+        // Without a UI (tests) they are handled where they arrive.
+        _ui = SynchronizationContext.Current as AvaloniaSynchronizationContext;
         _login = login;
         var symbols = await _api.GetSymbolsAsync();
         _tabs.Clear();
