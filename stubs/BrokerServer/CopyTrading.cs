@@ -187,7 +187,8 @@ public class CopyTrading
     private void Accrue(Subscription s, DateTime end)
     {
         double gross = Gross(s, end), pct = Me(s.Leader).CommissionPercent, net = gross - s.CarriedLoss;
-        double fee = net > 0 ? Math.Round(net * pct / 100, 2) : 0;
+        // The follower pays at most what its free margin covers.
+        double fee = net > 0 ? Math.Min(Math.Round(net * pct / 100, 2), Math.Max(0, _broker.Account(s.Follower).FreeMargin)) : 0;
         s.Accruals.Add(new CopyFeeAccrualDto
         {
             Id = Interlocked.Increment(ref _nextAccrual), SubscriptionId = s.Id, FollowerLogin = s.Follower, LeaderLogin = s.Leader,
@@ -196,8 +197,8 @@ public class CopyTrading
         });
         (s.CarriedLoss, s.PeriodStart) = (net < 0 ? -net : 0, end);
         if (fee <= 0) return;
-        _broker.Transfer(s.Follower, -fee);
-        _broker.Transfer(s.Leader, fee);
+        _broker.Credit(s.Follower, -fee);
+        _broker.Credit(s.Leader, fee);
     }
 
     private static double Gross(Subscription s, DateTime end) =>
