@@ -1,4 +1,3 @@
-using System.Globalization;
 using DorlaZo.Desktop.Models;
 using DorlaZo.Mql4Runtime;
 
@@ -45,21 +44,10 @@ public sealed class EaTester
             ModifyOrderImpl = (ticket, price, sl, tp) => Task.FromResult(Modify(ticket, price, sl, tp)),
         };
         Vm = new Vm(prog, _ctx);
-        foreach (var g in prog.Globals.Where(g => g.IsExtern))
-            if (inputs != null && inputs.TryGetValue(g.Name, out var text))
-                Vm.SetInput(g.Name, Convert(text, g.Type));
+        // The Vm converts each input to its extern's type; only a bool's text needs reading here.
+        foreach (var (name, text) in inputs ?? new Dictionary<string, string>())
+            Vm.SetInput(name, bool.TryParse(text, out var flag) ? flag : text);
     }
-
-    private static object? Convert(string text, string type) => type switch
-    {
-        "int" or "long" or "datetime" or "color" => int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : (int)ParseDouble(text),
-        "double" or "float" => ParseDouble(text),
-        "bool" => text.Trim() is "true" or "1",
-        _ => text,
-    };
-
-    private static double ParseDouble(string text) =>
-        double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
 
     /// <summary>A runtime error ends the run with an ERROR line in the log; a debugger's Stop comes out as OperationCanceledException.</summary>
     public async Task RunAsync()
@@ -90,7 +78,7 @@ public sealed class EaTester
         _ctx.Bars = new ArraySegment<EaBar>(_bars, 0, i + 1);
         _now = _bars[i].Time;
         _ctx.Bid = _bars[i].Close;
-        _ctx.Ask = _bars[i].Close + _spread;
+        _ctx.Ask = Math.Round(_bars[i].Close + _spread, _ctx.Digits);
         foreach (var o in _open.ToList())
         {
             switch (o.Type)
