@@ -18,8 +18,8 @@ public class BrokerServerTests(ServerFixture server) : IClassFixture<ServerFixtu
 
         var wrong = new ApiService();
         wrong.SetBaseUrl(server.BaseUrl);
-        var e = await Assert.ThrowsAsync<HttpRequestException>(() => wrong.LoginAsync(Broker.DemoLogin, "wrong", "Demo"));
-        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, e.StatusCode);
+        var e = await Assert.ThrowsAsync<Exception>(() => wrong.LoginAsync(Broker.DemoLogin, "wrong", "Demo"));
+        Assert.Equal("Invalid login or password", e.Message);
         await Assert.ThrowsAsync<HttpRequestException>(() => wrong.GetSymbolsAsync());
     }
 
