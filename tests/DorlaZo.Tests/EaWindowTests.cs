@@ -56,8 +56,10 @@ public class EaWindowTests(ServerFixture server) : IClassFixture<ServerFixture>
     [Fact]
     public async Task ChartTypesGoThroughChartTransforms()
     {
+        var loaded = new TaskCompletionSource();
         var vm = new ChartViewModel(server.Api, server.SignalR, "EURUSD", "H1");
-        await vm.LoadAsync();
+        vm.BarsChanged += () => loaded.TrySetResult();
+        await loaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal("EURUSD, H1", vm.Title);
         var bars = vm.Bars;
         Assert.Equal(bars.Count, vm.Candles.Count);

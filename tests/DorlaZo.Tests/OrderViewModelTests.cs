@@ -36,7 +36,8 @@ public class OrderViewModelTests(ServerFixture server) : IClassFixture<ServerFix
 
         vm.SelectedOrderType = "Market";
         vm.IsBracket = true;
-        (vm.StopLossText, vm.TakeProfitText, vm.Comment) = (Text(q.Bid + 0.02), Text(q.Ask - 0.02), "bracket");
+        double sl = Math.Round(q.Bid + 0.02, 5), tp = Math.Round(q.Ask - 0.02, 5);
+        (vm.StopLossText, vm.TakeProfitText, vm.Comment) = (Text(sl), Text(tp), "bracket");
         await vm.SellCommand.ExecuteAsync(null);
 
         Assert.Equal("", vm.ErrorMessage);
@@ -46,7 +47,7 @@ public class OrderViewModelTests(ServerFixture server) : IClassFixture<ServerFix
         Assert.Equal("BuyLimit", pending!.Type);
         Assert.Equal(q.Bid - 0.01, pending.OpenPrice, 5);
         var bracket = await OpenOrder("bracket");
-        Assert.Equal(("Sell", q.Bid + 0.02, q.Ask - 0.02), (bracket!.Type, bracket.StopLoss, bracket.TakeProfit));
+        Assert.Equal(("Sell", sl, tp), (bracket!.Type, bracket.StopLoss, bracket.TakeProfit));
     }
 
     [Fact]
