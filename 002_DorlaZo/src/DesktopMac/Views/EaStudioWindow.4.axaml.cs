@@ -74,12 +74,6 @@ public partial class EaStudioWindow : Window
         return text;
     });
 
-    public EaStudioWindow()
-    {
-        AvaloniaXamlLoader.Load(this);
-        DataContext = new EaStudioViewModel();
-    }
-
     /// <summary>
     /// this() runs first, so the XAML is loaded and a fresh view model is set before syncing.
     /// </summary>

@@ -91,6 +91,9 @@ public partial class EaStudioWindow : Window
         return root;
     }
 
+    // One child line of an expanded watch, e.g. "[2] = 1.1"; "." binds the string itself.
+    private Control BuildWatchChildItem() => CreateWatchText(".", 10, "TextSecondaryBrush");
+
     private TextBlock CreateWatchText(string path, double fontSize, string brushKey)
     {
         var text = new TextBlock();

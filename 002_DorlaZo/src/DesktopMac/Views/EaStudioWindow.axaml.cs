@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using AvaloniaEdit;
 using AvaloniaEdit.Document;
@@ -40,7 +41,17 @@ public partial class EaStudioWindow : Window
     public EaStudioWindow()
     {
         InitializeComponent();
+        DataContext = new EaStudioViewModel(App.Services.GetRequiredService<EaStudioApi>());
         _api = App.Services.GetRequiredService<ApiService>();
+        ConsoleList.ItemTemplate = ConsoleLineTemplate;
+        ProblemsList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildMessageEntry());
+        ProblemsList.SelectionChanged += (_, _) =>
+        {
+            if (ProblemsList.SelectedItem is EaStudioViewModel.EaCandidateItem p)
+                _vm?.SelectItemCommand.Execute(p);
+        };
+        WatchList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildWatchItem());
+        SymbolList.ItemTemplate = CreateSymbolItemTemplate();
         LoadHighlighting();
         StylePlot();
         Opened += OnOpened;
