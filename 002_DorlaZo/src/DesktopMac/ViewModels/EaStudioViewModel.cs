@@ -115,7 +115,7 @@ public partial class EaStudioViewModel : ObservableObject
     {
         _eaId = ea.Id;
         Name = ea.Name;
-        Source = ea.Source ?? "";
+        Source = ea.Source;
         Problems.Clear();
         LoadSourceRequested?.Invoke(Source);
         StatusText = ea.Name;
@@ -236,7 +236,7 @@ public partial class EaStudioViewModel : ObservableObject
                 Console.Add(line);
             EquityValues = r.Equity;
             StatusText = $"Balance {r.FinalBalance:F2}";
-            Log("info", $"Backtest: {r.Trades.Length} trade(s), final balance {r.FinalBalance:F2}");
+            Log("info", $"Backtest: {r.Trades} trade(s), final balance {r.FinalBalance:F2}");
             ResultUpdated?.Invoke();
         }
         catch (Exception ex) { Log("error", ex.Message); StatusText = "Backtest failed"; }
@@ -322,10 +322,9 @@ public partial class EaStudioViewModel : ObservableObject
     private async Task ApplyAsync(DebugState state)
     {
         _sessionId = state.SessionId;
-        int last = Console.Count == 0 ? 0 : Console.Max(l => l.Sequence);
-        foreach (var line in state.Console.Where(l => l.Sequence > last))
+        foreach (var line in state.Log)
             Console.Add(line);
-        if (!state.IsPaused)
+        if (state.Finished)
         {
             EndSession("Debug session finished");
             return;
