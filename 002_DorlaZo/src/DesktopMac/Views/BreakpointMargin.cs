@@ -80,6 +80,9 @@ internal sealed class BreakpointMargin : AbstractMargin
     public override void Render(DrawingContext ctx)
     {
         base.Render(ctx);
+        // A transparent fill makes the whole gutter hit-testable, so clicks on rows without a
+        // marker reach OnPointerPressed.
+        ctx.FillRectangle(Brushes.Transparent, new Rect(Bounds.Size));
         var tv = TextView;
         if (tv == null || !tv.VisualLinesValid) return;
 

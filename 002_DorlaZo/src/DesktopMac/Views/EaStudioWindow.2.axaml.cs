@@ -52,6 +52,9 @@ public partial class EaStudioWindow : Window
             {
                 PlacementTarget = Editor,
                 Placement       = PlacementMode.Pointer,
+                // Below the pointer: a popup under it takes the pointer from the editor, whose
+                // hover-stopped handler would close the popup at once.
+                VerticalOffset  = 16,
                 IsLightDismissEnabled = false,
                 Child = new Border
                 {

@@ -35,6 +35,7 @@ public partial class EaStudioWindow : Window
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("64,40,58,*") };
 
         var time = MonoText("Time", 10d, 0);
+        time.Bind(TextBlock.TextProperty, new Binding("Time") { StringFormat = "{0:HH:mm:ss}" });
         ApplyBrush(time, "TextMutedBrush");
         grid.Children.Add(time);
 

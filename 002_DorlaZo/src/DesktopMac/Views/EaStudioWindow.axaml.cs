@@ -96,7 +96,7 @@ public partial class EaStudioWindow : Window
             if (_squiggles is not null && _squiggles.Errors.Count > 0)
             {
                 _squiggles.Errors = System.Array.Empty<(int, int)>();
-                Editor.TextArea.TextView.InvalidateVisual();
+                Editor.TextArea.TextView.InvalidateLayer(KnownLayer.Selection);
             }
             HideHover();
         };
@@ -141,7 +141,7 @@ public partial class EaStudioWindow : Window
                 // Both the gutter and the text view must repaint, since the current-line marker
                 // shows in the margin and as a background band.
                 _bpMargin?.InvalidateVisual();
-                Editor.TextArea.TextView.InvalidateVisual();
+                Editor.TextArea.TextView.InvalidateLayer(KnownLayer.Selection);
             });
         _vm.BreakpointsChanged += () =>
             Avalonia.Threading.Dispatcher.UIThread.Post(() => _bpMargin?.InvalidateVisual());
@@ -304,7 +304,7 @@ public partial class EaStudioWindow : Window
         // Rebuilt from the whole Problems list on every change, so a removed problem also loses
         // its squiggle.
         _squiggles.Errors = _vm.Problems.Select(p => (p.Line, p.Column)).ToList();
-        Editor.TextArea.TextView.InvalidateVisual();
+        Editor.TextArea.TextView.InvalidateLayer(KnownLayer.Selection);
     }
 
     // Inline condition editor — short modal with a text input on one line.
