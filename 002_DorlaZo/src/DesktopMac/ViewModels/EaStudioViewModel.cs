@@ -172,12 +172,16 @@ public partial class EaStudioViewModel : ObservableObject
             Log("error", "Nothing to compile: the source is empty");
             return;
         }
-        var result = await _api.CompileAsync(Source);
-        Problems.Clear();
-        foreach (var e in result.Errors)
-            Problems.Add(new EaCandidateItem(e.Line, e.Column, e.Message, e.Severity));
-        Log(result.Success ? "info" : "error", result.Message);
-        StatusText = result.Success ? "Compiled" : $"{Problems.Count} problem(s)";
+        try
+        {
+            var result = await _api.CompileAsync(Source);
+            Problems.Clear();
+            foreach (var e in result.Errors)
+                Problems.Add(new EaCandidateItem(e.Line, e.Column, e.Message, e.Severity));
+            Log(result.Success ? "info" : "error", result.Message);
+            StatusText = result.Success ? "Compiled" : $"{Problems.Count} problem(s)";
+        }
+        catch (Exception ex) { Log("error", ex.Message); }
     }
 
     [RelayCommand]
@@ -361,7 +365,8 @@ public partial class EaStudioViewModel : ObservableObject
         var w = new WatchItem(WatchExpression.Trim());
         Watches.Add(w);
         WatchExpression = "";
-        await EvaluateAsync(w);
+        try { await EvaluateAsync(w); }
+        catch (Exception ex) { Log("error", ex.Message); }
     }
 
     [RelayCommand]
