@@ -46,6 +46,10 @@ namespace DorlaZo.DesktopMac {
             global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::DorlaZo.Desktop.Services.EaStudioApi>(services);
             global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::DorlaZo.DesktopMac.ViewModels.LoginViewModel>(services);
             global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::DorlaZo.DesktopMac.ViewModels.MainViewModel>(services);
+            global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddTransient<global::DorlaZo.DesktopMac.ViewModels.HostedEaViewModel>(services);
+            global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddTransient<global::DorlaZo.DesktopMac.ViewModels.PammViewModel>(services);
+            global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddTransient<global::DorlaZo.DesktopMac.ViewModels.CopyTradingViewModel>(services);
+            global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddTransient<global::DorlaZo.DesktopMac.ViewModels.CustomIndicatorViewModel>(services);
             // Services stays null until this line runs, so anything reading App.Services earlier,
             // such as during Initialize or XAML loading, gets null.
             Services = global::Microsoft.Extensions.DependencyInjection.ServiceCollectionContainerBuilderExtensions.BuildServiceProvider(services);

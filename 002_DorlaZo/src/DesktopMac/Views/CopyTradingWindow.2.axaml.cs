@@ -6,9 +6,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.Messaging;
-using DorlaZo.DesktopMac.Controls;
-using DorlaZo.DesktopMac.Messages;
-using DorlaZo.DesktopMac.Models;
 using DorlaZo.DesktopMac.Services;
 using DorlaZo.DesktopMac.ViewModels;
 
@@ -16,15 +13,6 @@ namespace DorlaZo.DesktopMac.Views;
 
 public partial class CopyTradingWindow : Window
 {
-    /// <summary>
-    /// 设计器 / 测试用戳默认构造。
-    /// </summary>
-    public CopyTradingWindow()
-    {
-        InitializeComponent();
-        DataContext = new CopyTradingViewModel();
-    }
-
     /// <summary>
     /// 订阅列表的行模板。
     /// </summary>

@@ -15,13 +15,4 @@ namespace DorlaZo.DesktopMac.Views;
 /// </summary>
 public partial class CopyTradingWindow : Window
 {
-    /// <summary>
-    /// Every binding in the markup, including the Stop buttons' Window DataContext.Unsubscribe
-    /// lookup, needs a DataContext that this constructor never sets.
-    /// </summary>
-    public CopyTradingWindow()
-    {
-        // Loads the markup, so named controls and bindings exist only after this call.
-        InitializeComponent();
-    }
 }

@@ -63,7 +63,7 @@ public partial class HelpWindow : Window
         foreach (var a in results) NavPanel.Children.Add(NavButton(a));
     }
 
-    private static bool Matches(HelpArticle a, string q)
+    internal static bool Matches(HelpArticle a, string q)
     {
         // match against title, summary, keywords, and all body text
         string bodyText = string.Join(' ', a.Body.Select(b => $"{b.H} {b.P} {b.Tip} {b.Where} {(b.Steps != null ? string.Join(' ', b.Steps) : "")}"));
