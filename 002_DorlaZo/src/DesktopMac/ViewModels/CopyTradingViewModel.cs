@@ -1,8 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Globalization;
-using System.Net;
-using System.Net.Http;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DorlaZo.Desktop.Models;
@@ -130,17 +128,12 @@ public partial class CopyTradingViewModel : ObservableObject
         foreach (var s in subs) Subscriptions.Add(s);
     }
 
-    private async Task LoadProfileAsync()
-    {
-        try { Show(await _api.GetMyLeaderProfileAsync()); }
-        // Not a leader yet.
-        catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.NotFound) { IsRegistered = false; }
-    }
+    private async Task LoadProfileAsync() => Show(await _api.GetMyLeaderProfileAsync());
 
     private void Show(LeaderProfileDto? p)
     {
-        IsRegistered = p != null;
-        if (p is null) return;
+        IsRegistered = p?.IsRegistered == true;
+        if (p is null || !IsRegistered) return;
         DisplayName = p.DisplayName;
         TraderDescription = p.Description;
         CommissionPercent = p.CommissionPercent;

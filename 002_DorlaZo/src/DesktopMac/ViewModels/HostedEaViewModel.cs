@@ -16,7 +16,7 @@ namespace DorlaZo.DesktopMac.ViewModels;
 public partial class HostedEaViewModel : ObservableObject
 {
     private readonly ApiService _api;
-    // Journal lines already fetched for the selected instance; the next fetch asks only for newer ones.
+    // Sequence of the last journal line shown; the next fetch asks only for newer lines.
     private int _journalSince;
 
     [ObservableProperty] private string _status = "";
@@ -102,7 +102,7 @@ public partial class HostedEaViewModel : ObservableObject
         {
             var lines = await _api.GetHostedEaLogsAsync(h.Id, _journalSince);
             foreach (var l in lines) Journal.Add($"{l.Time:HH:mm:ss}  {l.Level,-5}  {l.Message}");
-            _journalSince += lines.Length;
+            if (lines.Length > 0) _journalSince = lines[^1].Sequence;
         }
         catch (Exception ex) { Status = ex.Message; }
     }
