@@ -54,9 +54,9 @@ namespace DorlaZo.DesktopMac.Localization
                 // The file is written before listeners are told. A failed write still lets the
                 // change take effect for this session.
                 Persist(v);
-                // An empty property name tells bindings that every property changed, which is how
-                // text bound through the indexer refreshes.
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty));
+                // "Item[]" is the indexer's change name, which is how text bound through the
+                // indexer refreshes.
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
                 // The two named events follow for listeners that react only to a specific property
                 // name.
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Language)));
