@@ -14,7 +14,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 if (args.Length < 4)
 {
-    Console.Error.WriteLine("usage: OpenWindow <order|modify|close|chart|ea> <server> <login> <password>");
+    Console.Error.WriteLine("usage: OpenWindow <order|modify|close|chart|ea|hosted|pamm|copy|indicators|help> <server> <login> <password>");
     return 2;
 }
 int exitCode = 0;
@@ -60,6 +60,11 @@ static async Task<Window> OpenAsync(string name, string server, string login, st
         "close" => new CloseOrderWindow(new CloseOrderViewModel(signalR, await FirstOpenOrder())),
         "chart" => new ChartWindow(new ChartViewModel(api, signalR, (await api.GetSymbolsAsync())[0].Name, "H1")),
         "ea" => new EAWindow { DataContext = new EAViewModel(App.Services.GetRequiredService<ExpertAdvisorHost>(), api) },
+        "hosted" => new HostedEaWindow(),
+        "pamm" => new PammWindow(),
+        "copy" => new CopyTradingWindow(),
+        "indicators" => new CustomIndicatorWindow(),
+        "help" => new HelpWindow(),
         _ => throw new Exception($"Unknown window '{name}'."),
     };
 }
