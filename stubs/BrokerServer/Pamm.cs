@@ -58,9 +58,7 @@ public class Pamm(Broker broker)
     public PammInvestor Subscribe(long login, PammSubscribeRequest req)
     {
         var fund = _funds.FirstOrDefault(f => f.Id == req.FundId) ?? throw new KeyNotFoundException($"Fund {req.FundId} not found");
-        double free = broker.Account(login).FreeMargin;
-        if (req.Capital > free) throw new TradeException($"Not enough money: free margin {free:F2}, required {req.Capital:F2}");
-        broker.Transfer(login, -req.Capital);
+        broker.Credit(login, -req.Capital);
         lock (_investments)
         {
             var inv = _investments.FirstOrDefault(i => i.Login == login && i.Fund == fund && i.PaidOut is null);
@@ -82,7 +80,7 @@ public class Pamm(Broker broker)
             inv.PaidOut = Math.Round(inv.Units * UnitValue(inv.Fund), 2);
             result = Dto(inv);
         }
-        broker.Transfer(login, result.CurrentValue);
+        broker.Credit(login, result.CurrentValue);
         return result;
     }
 

@@ -63,9 +63,10 @@ public class ApiService
     public async Task<LoginResponse> LoginAsync(long login, string password, string server)
     {
         var resp = await _http.PostAsJsonAsync("/api/auth/login", new { login, password, server });
-        // A failed login throws here, before any token or header changes, so an earlier session's
-        // token stays in place.
-        resp.EnsureSuccessStatusCode();
+        // A failed login throws here with the server's message, before any token or header changes,
+        // so an earlier session's token stays in place.
+        if (!resp.IsSuccessStatusCode)
+            throw new Exception(await ExtractErrorAsync(resp, "Login failed"));
         var result = await resp.Content.ReadFromJsonAsync<LoginResponse>() ?? throw new Exception("Invalid login response");
         // Tokens are stored before the header is set, so a SetBaseUrl call made later copies the
         // current token.
