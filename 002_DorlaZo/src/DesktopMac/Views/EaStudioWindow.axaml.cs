@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using AvaloniaEdit;
 using AvaloniaEdit.Document;
@@ -40,7 +41,17 @@ public partial class EaStudioWindow : Window
     public EaStudioWindow()
     {
         InitializeComponent();
+        DataContext = new EaStudioViewModel(App.Services.GetRequiredService<EaStudioApi>());
         _api = App.Services.GetRequiredService<ApiService>();
+        ConsoleList.ItemTemplate = ConsoleLineTemplate;
+        ProblemsList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildMessageEntry());
+        ProblemsList.SelectionChanged += (_, _) =>
+        {
+            if (ProblemsList.SelectedItem is EaStudioViewModel.EaCandidateItem p)
+                _vm?.SelectItemCommand.Execute(p);
+        };
+        WatchList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildWatchItem());
+        SymbolList.ItemTemplate = CreateSymbolItemTemplate();
         LoadHighlighting();
         StylePlot();
         Opened += OnOpened;
@@ -85,7 +96,7 @@ public partial class EaStudioWindow : Window
             if (_squiggles is not null && _squiggles.Errors.Count > 0)
             {
                 _squiggles.Errors = System.Array.Empty<(int, int)>();
-                Editor.TextArea.TextView.InvalidateVisual();
+                Editor.TextArea.TextView.InvalidateLayer(KnownLayer.Selection);
             }
             HideHover();
         };
@@ -130,7 +141,7 @@ public partial class EaStudioWindow : Window
                 // Both the gutter and the text view must repaint, since the current-line marker
                 // shows in the margin and as a background band.
                 _bpMargin?.InvalidateVisual();
-                Editor.TextArea.TextView.InvalidateVisual();
+                Editor.TextArea.TextView.InvalidateLayer(KnownLayer.Selection);
             });
         _vm.BreakpointsChanged += () =>
             Avalonia.Threading.Dispatcher.UIThread.Post(() => _bpMargin?.InvalidateVisual());
@@ -293,7 +304,7 @@ public partial class EaStudioWindow : Window
         // Rebuilt from the whole Problems list on every change, so a removed problem also loses
         // its squiggle.
         _squiggles.Errors = _vm.Problems.Select(p => (p.Line, p.Column)).ToList();
-        Editor.TextArea.TextView.InvalidateVisual();
+        Editor.TextArea.TextView.InvalidateLayer(KnownLayer.Selection);
     }
 
     // Inline condition editor — short modal with a text input on one line.
