@@ -26,6 +26,10 @@ public class Compiler
     // --- per-function state ---
     private Dictionary<string, int>? _locals;
     private int _localCount;
+    // Locals carry no type at run time, so values stored in double locals (and returned from a
+    // double function) are made double here: 1 in `double x = 1;` must divide as 1.0.
+    private readonly HashSet<int> _doubleLocals = new();
+    private bool _returnsDouble;
     private int _currentLine;
     private readonly MemoryStream _codeBuf = new();
     private readonly List<int> _breakPatches = new();
@@ -131,6 +135,17 @@ public class Compiler
         // Parameters take slots 0..ParamCount-1 in declaration order; declared locals are numbered
         // after them.
         foreach (var p in f.Params) _locals[p.Name] = _localCount++;
+        _doubleLocals.Clear();
+        _returnsDouble = f.ReturnType == "double";
+        _currentLine = f.Line;
+        for (int i = 0; i < f.Params.Count; i++)
+            if (f.Params[i].Type == "double")
+            {
+                _doubleLocals.Add(i);
+                Emit(OpCode.LOAD_LOCAL); _w.Write((ushort)i);
+                EmitToDouble();
+                Emit(OpCode.STORE_LOCAL); _w.Write((ushort)i);
+            }
 
         EmitStmt(f.Body);
         // implicit fallthrough return 0
@@ -229,6 +244,7 @@ public class Compiler
                     // one.
                     int slot = _localCount++;
                     _locals![dv.Name] = slot;
+                    if (vd.Type == "double" && !dv.IsArray) _doubleLocals.Add(slot);
                     if (dv.IsArray)
                     {
                         if (dv.ArraySize != null) EmitExpr(dv.ArraySize);
@@ -244,6 +260,7 @@ public class Compiler
                     else if (dv.Init != null)
                     {
                         EmitExpr(dv.Init);
+                        if (vd.Type == "double") EmitToDouble();
                         Emit(OpCode.STORE_LOCAL); _w.Write((ushort)slot);
                     }
                 }
@@ -312,7 +329,7 @@ public class Compiler
                 }
                 break;
             case ReturnStmt rs:
-                if (rs.Value != null) { EmitExpr(rs.Value); Emit(OpCode.RET_VAL); }
+                if (rs.Value != null) { EmitExpr(rs.Value); if (_returnsDouble) EmitToDouble(); Emit(OpCode.RET_VAL); }
                 else { Emit(OpCode.PUSH_INT); _w.Write(0); Emit(OpCode.RET_VAL); }
                 break;
             case BreakStmt:
@@ -521,6 +538,8 @@ public class Compiler
                         default: throw new InvalidOperationException();
                     }
                 }
+                if (_locals != null && _locals.TryGetValue(lhs.Name, out int target) && _doubleLocals.Contains(target))
+                    EmitToDouble();
                 // The assignment leaves its value, so it can be used inside a larger expression
                 // such as a = b = 0.
                 Emit(OpCode.DUP);
@@ -679,6 +698,12 @@ public class Compiler
         // Builtins.Index.
         _w.Write((ushort)BuiltinIndex("__const_" + name));
         _w.Write((byte)0);
+    }
+
+    private void EmitToDouble()
+    {
+        Emit(OpCode.PUSH_DOUBLE); _w.Write(0.0);
+        Emit(OpCode.ADD);
     }
 
     private void EmitStore(string name)

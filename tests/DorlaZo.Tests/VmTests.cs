@@ -43,6 +43,7 @@ public class VmTests
             string s = "n=";
             double d;
             int Fib(int n) { if (n < 2) return n; return Fib(n - 1) + Fib(n - 2); }
+            double Half(double v) { return v / 2; }
             int start()
             {
                int i = 0;
@@ -53,14 +54,15 @@ public class VmTests
                p.y = p.x / 2;
                pts[1].y = 2.5;
                d = 7 / 2.0;
-               Print(s + sum + " " + Fib(10) + " " + p.x + " " + p.y + " " + pts[1].y + " " + d + " " + (7 % 3) + " " + (1 < 2) + " " + (i > 2 && i < 5) + " " + (-7 / 2));
+               double h = 1;
+               Print(s + sum + " " + Fib(10) + " " + p.x + " " + p.y + " " + pts[1].y + " " + d + " " + (7 % 3) + " " + (1 < 2) + " " + (i > 2 && i < 5) + " " + (-7 / 2) + " " + Half(5) + " " + h / 4);
                return 0;
             }
             """);
 
         await vm.RunTickAsync();
 
-        Assert.Equal(["PRINT n=13 55 7 3 2.5 3.5 1 true false -3"], log);
+        Assert.Equal(["PRINT n=13 55 7 3 2.5 3.5 1 true false -3 2.5 0.25"], log);
     }
 
     [Fact]
