@@ -10,6 +10,7 @@ namespace DorlaZo.DesktopMac.Views.Charts;
 public partial class ChartView : UserControl
 {
     private ChartViewModel? _chart;
+    private bool? _sequentialAxis;
 
     public ChartView()
     {
@@ -36,8 +37,13 @@ public partial class ChartView : UserControl
             // Renko and range bricks have no time spacing of their own: they are drawn one after another.
             var plotted = plot.Add.Candlestick(candles);
             plotted.Sequential = chart.ChartType is "Renko" or "Range";
-            if (plotted.Sequential) plot.Axes.NumericTicksBottom();
-            else plot.Axes.DateTimeTicksBottom();
+            // A new bottom axis only when the kind changes: mouse zoom and pan look up the axis of the last layout.
+            if (plotted.Sequential != _sequentialAxis)
+            {
+                if (plotted.Sequential) plot.Axes.NumericTicksBottom();
+                else plot.Axes.DateTimeTicksBottom();
+                _sequentialAxis = plotted.Sequential;
+            }
             plot.Title($"{chart.Symbol} {chart.Timeframe}");
             plot.Axes.AutoScale();
         }
