@@ -136,6 +136,8 @@ namespace DorlaZo.DesktopMac.Shared
                 // The +1 places the caret between the parentheses. For example, "Print" becomes
                 // "Print()" and the caret lands at offset + 6.
                 textArea.Caret.Offset = offset + Text.Length + 1;
+                // A typed '(' that asked for this insertion is already written by the pair above.
+                if (insertionRequestEventArgs is Avalonia.Input.TextInputEventArgs { Text: "(" } typed) typed.Handled = true;
                 // Runs only after the text and caret are in place, and only for function items.
                 _onFunctionInserted?.Invoke();
                 return;
