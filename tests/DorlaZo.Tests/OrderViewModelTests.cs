@@ -109,6 +109,9 @@ public class OrderViewModelTests(ServerFixture server) : IClassFixture<ServerFix
         vm.CloseVolume = 0.2m;
         await vm.CloseCommand.ExecuteAsync(null);
         Assert.NotEqual("", vm.ErrorMessage);
+        vm.CloseVolume = null;
+        await vm.CloseCommand.ExecuteAsync(null);
+        Assert.Equal("Enter a volume above 0.", vm.ErrorMessage);
         Assert.False(closed);
 
         vm.SetPercentageCommand.Execute("50");

@@ -64,7 +64,7 @@ public class ToolViewModelTests(ServerFixture server) : IClassFixture<ServerFixt
         var vm = new PammViewModel(server.Api);
         await vm.LoadAsync();
         var fund = vm.Funds[1];
-        vm.InvestmentAmount = 0;
+        vm.InvestmentAmount = null;
         await vm.InvestCommand.ExecuteAsync(fund);
         Assert.StartsWith("Enter an amount above 0", vm.Status);
         Assert.DoesNotContain(vm.MyInvestors, i => i.FundId == fund.Id);

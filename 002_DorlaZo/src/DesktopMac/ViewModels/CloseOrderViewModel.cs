@@ -45,6 +45,7 @@ public partial class CloseOrderViewModel : ObservableObject
     private async Task Close()
     {
         if (CloseVolume > MaxVolume) { ErrorMessage = $"The order has only {MaxVolume} lots."; return; }
+        if (!IsPending && CloseVolume is not > 0) { ErrorMessage = "Enter a volume above 0."; return; }
         IsClosing = true;
         ErrorMessage = "";
         try

@@ -15,7 +15,7 @@ public partial class PammViewModel : ObservableObject
 {
     private readonly ApiService _api;
 
-    [ObservableProperty] private double _investmentAmount = 1000;
+    [ObservableProperty] private double? _investmentAmount = 1000;
     [ObservableProperty] private string _status = "";
 
     public ObservableCollection<PammFund> Funds { get; } = new();
@@ -45,14 +45,14 @@ public partial class PammViewModel : ObservableObject
     private async Task Invest(PammFund? fund)
     {
         if (fund is null) return;
-        if (InvestmentAmount <= 0)
+        if (InvestmentAmount is not > 0)
         {
             Status = "Enter an amount above 0 to invest.";
             return;
         }
         try
         {
-            await _api.PammSubscribeAsync(fund.Id, InvestmentAmount);
+            await _api.PammSubscribeAsync(fund.Id, InvestmentAmount.Value);
             await Refresh();
             Status = $"Invested {InvestmentAmount:N2} in {fund.Name}";
         }
