@@ -1,3 +1,4 @@
+// Part of the stand-in for the broker's backend: sign-in, sign-out and the token check on requests and hubs.
 using System.Security.Claims;
 using System.Text.Encodings.Web;
 using Microsoft.AspNetCore.Authentication;

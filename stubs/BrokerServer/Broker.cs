@@ -1,3 +1,4 @@
+// Part of the stand-in for the broker's backend: its in-memory state (accounts, symbols, prices, orders, tokens).
 using System.Security.Cryptography;
 using System.Text.Json;
 using DorlaZo.Desktop.Models;

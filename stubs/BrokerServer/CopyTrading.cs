@@ -1,3 +1,4 @@
+// Part of the stand-in for the broker's backend: copy trading (leaders, subscriptions, copied trades, fees).
 using System.Collections.Concurrent;
 using System.Security.Claims;
 using DorlaZo.Desktop.Models;

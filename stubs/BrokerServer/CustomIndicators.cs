@@ -1,3 +1,4 @@
+// Part of the stand-in for the broker's backend: saved custom indicators and the runs that draw them.
 using System.Security.Claims;
 using DorlaZo.Desktop.Models;
 using DorlaZo.Mql4Runtime;

@@ -1,3 +1,4 @@
+// Part of the stand-in for the broker's backend: an EA Studio debugger session.
 using DorlaZo.Desktop.Models;
 using DorlaZo.Mql4Runtime;
 

@@ -1,3 +1,4 @@
+// Part of the stand-in for the broker's backend: EA Studio's API (EAs, compile, .ea4, backtests, debugging).
 using System.Collections.Concurrent;
 using System.Security.Claims;
 using DorlaZo.Desktop.Models;

@@ -1,3 +1,4 @@
+// Part of the stand-in for the broker's backend: the accounts' saved EAs.
 using DorlaZo.Mql4Runtime;
 
 namespace BrokerServer;

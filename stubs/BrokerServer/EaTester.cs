@@ -1,3 +1,4 @@
+// Part of the stand-in for the broker's backend: the backtest of a compiled EA over bars.
 using DorlaZo.Desktop.Models;
 using DorlaZo.Mql4Runtime;
 

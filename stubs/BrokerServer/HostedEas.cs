@@ -1,3 +1,4 @@
+// Part of the stand-in for the broker's backend: hosted EAs running on the broker's ticks.
 using System.Collections.Concurrent;
 using System.Security.Claims;
 using DorlaZo.Desktop.EA;

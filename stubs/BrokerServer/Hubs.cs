@@ -1,3 +1,4 @@
+// Part of the stand-in for the broker's backend: the quotes and trading hubs and the tick loop that feeds them.
 using DorlaZo.Desktop.Models;
 using Microsoft.AspNetCore.SignalR;
 

@@ -1,3 +1,4 @@
+// Part of the stand-in for the broker's backend: symbols and bar history.
 namespace BrokerServer;
 
 public static class MarketEndpoints

@@ -1,3 +1,4 @@
+// Part of the stand-in for the broker's backend: PAMM funds and investments.
 using System.Security.Claims;
 using DorlaZo.Desktop.Models;
 

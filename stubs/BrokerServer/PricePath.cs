@@ -1,3 +1,4 @@
+// Part of the stand-in for the broker's backend: a symbol's simulated prices as one-minute bars.
 using DorlaZo.Desktop.Models;
 
 namespace BrokerServer;

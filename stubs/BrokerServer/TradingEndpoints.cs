@@ -1,3 +1,4 @@
+// Part of the stand-in for the broker's backend: accounts, orders and trade history.
 using System.Globalization;
 using System.Security.Claims;
 using DorlaZo.Desktop.Models;
