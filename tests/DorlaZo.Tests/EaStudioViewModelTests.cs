@@ -65,6 +65,24 @@ public class EaStudioViewModelTests(ServerFixture server) : IClassFixture<Server
     }
 
     [Fact]
+    public async Task Saved_EA_exports_as_ea4_and_imports_back()
+    {
+        var vm = Vm(Steps);
+        vm.Name = "Steps";
+        await vm.SaveCommand.ExecuteAsync(null);
+        byte[]? file = null;
+        vm.SaveFileRequested = (name, bytes) => { file = bytes; return Task.FromResult(name == "Steps.ea4"); };
+        await vm.ExportCommand.ExecuteAsync(null);
+        Assert.Equal("Exported Steps.ea4", vm.Console[^1].Message);
+        Assert.Equal("EA4\0"u8.ToArray(), file![..4]);
+
+        vm.OpenFileRequested = () => Task.FromResult<(string, byte[])?>(("Copy.ea4", file));
+        await vm.ImportCommand.ExecuteAsync(null);
+        Assert.Equal("Copy", vm.Name);
+        Assert.Contains(vm.Eas, e => e.Name == "Copy" && e.Compiles);
+    }
+
+    [Fact]
     public async Task Empty_source_compile_and_step_without_session_are_refused()
     {
         var vm = Vm("   ");
