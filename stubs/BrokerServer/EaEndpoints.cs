@@ -1,4 +1,4 @@
-// Part of the stand-in for the broker's backend: EA Studio's API (EAs, compile, .ea4, backtests, debugging).
+// Part of the stand-in for the broker's backend: EA Studio's API (EAs, compile, .ea4, sharing, backtests, debugging).
 using System.Collections.Concurrent;
 using System.Security.Claims;
 using DorlaZo.Desktop.Models;
@@ -18,7 +18,7 @@ public record DebugRunToRequest(int Line);
 public record DebugBreakpointsRequest(List<Breakpoint> Breakpoints);
 public record DebugEvalRequest(string Expr, int Frame);
 
-/// <summary>EA Studio: the account's EAs, compile, .ea4 download and upload, backtests and debug sessions.</summary>
+/// <summary>EA Studio: the account's EAs, compile, .ea4 download and upload, share links, backtests and debug sessions.</summary>
 public static class EaEndpoints
 {
     /// <summary>Bars before `from` the EA sees as history (for its indicators) but is not run on.</summary>
@@ -52,6 +52,8 @@ public static class EaEndpoints
             prog.Save(ms);
             return Results.File(ms.ToArray(), "application/octet-stream", ea.Name + ".ea4");
         });
+        app.MapPost("/api/ea/{id:int}/share", (int id, ClaimsPrincipal user, EaStore store, HttpRequest req) =>
+            new EaShareResponse($"{req.Scheme}://{req.Host}/api/ea/{Find(store, user, id).Id}"));
         app.MapPost("/api/ea/upload-compiled", (UploadCompiledRequest req, ClaimsPrincipal user, EaStore store) =>
         {
             Ea4Program prog;

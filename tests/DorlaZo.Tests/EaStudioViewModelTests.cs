@@ -65,11 +65,19 @@ public class EaStudioViewModelTests(ServerFixture server) : IClassFixture<Server
     }
 
     [Fact]
-    public async Task Saved_EA_exports_as_ea4_and_imports_back()
+    public async Task Saved_EA_is_shared_exports_as_ea4_and_imports_back()
     {
         var vm = Vm(Steps);
         vm.Name = "Steps";
+        string? copied = null;
+        vm.CopyToClipboardRequested += text => copied = text;
+        await vm.ShareCommand.ExecuteAsync(null);
+        Assert.Equal("Save the EA before sharing it", vm.Console[^1].Message);
+        Assert.Null(copied);
+
         await vm.SaveCommand.ExecuteAsync(null);
+        await vm.ShareCommand.ExecuteAsync(null);
+        Assert.EndsWith($"/api/ea/{vm.Eas.Single(e => e.Name == "Steps").Id}", copied);
         byte[]? file = null;
         vm.SaveFileRequested = (name, bytes) => { file = bytes; return Task.FromResult(name == "Steps.ea4"); };
         await vm.ExportCommand.ExecuteAsync(null);

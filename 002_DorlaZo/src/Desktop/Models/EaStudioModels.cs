@@ -40,6 +40,6 @@ public class EaBacktestResponse
     public List<EaLogLine> Log { get; set; } = [];
 }
 
-// No screen reaches the gallery or sharing.
+// No screen reaches the gallery.
 public record EaGalleryItem;
-public record EaShareResponse;
+public record EaShareResponse(string Url);

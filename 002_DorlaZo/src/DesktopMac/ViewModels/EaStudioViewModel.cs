@@ -12,7 +12,7 @@ using DorlaZo.Desktop.Services;
 namespace DorlaZo.DesktopMac.ViewModels;
 
 /// <summary>
-/// EA Studio: the EA library, compile, format, .ea4 export/import, backtest and the debugger,
+/// EA Studio: the EA library, compile, format, .ea4 export/import, sharing, backtest and the debugger,
 /// all through EaStudioApi; the window shows what it raises.
 /// </summary>
 public partial class EaStudioViewModel : ObservableObject
@@ -203,6 +203,23 @@ public partial class EaStudioViewModel : ObservableObject
             var bytes = await _api.DownloadCompiledAsync(id);
             if (SaveFileRequested is not null && await SaveFileRequested(Name + ".ea4", bytes))
                 Log("info", $"Exported {Name}.ea4");
+        }
+        catch (Exception ex) { Log("error", ex.Message); }
+    }
+
+    [RelayCommand]
+    private async Task Share()
+    {
+        if (_eaId is not { } id)
+        {
+            Log("error", "Save the EA before sharing it");
+            return;
+        }
+        try
+        {
+            var shared = await _api.ShareAsync(id);
+            CopyToClipboardRequested?.Invoke(shared.Url);
+            Log("info", $"Copied the link to {Name}: {shared.Url}");
         }
         catch (Exception ex) { Log("error", ex.Message); }
     }
