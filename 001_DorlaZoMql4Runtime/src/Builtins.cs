@@ -114,8 +114,8 @@ public static class Builtins
                 9 /*MODE_BID*/ => Ret(ctx.Bid),
                 10 /*MODE_ASK*/ => Ret(ctx.Ask),
                 13 /*MODE_SPREAD*/ => Ret((ctx.Ask - ctx.Bid) * Math.Pow(10, ctx.Digits)),
-                16 /*MODE_POINT*/ => Ret(Math.Pow(10, -ctx.Digits)),
-                17 /*MODE_DIGITS*/ => Ret(ctx.Digits),
+                11 /*MODE_POINT*/ => Ret(Math.Pow(10, -ctx.Digits)),
+                12 /*MODE_DIGITS*/ => Ret(ctx.Digits),
                 _ => Ret(0.0)
             };
         });

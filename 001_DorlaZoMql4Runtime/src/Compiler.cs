@@ -29,6 +29,9 @@ public class Compiler
     // Locals carry no type at run time, so values stored in double locals (and returned from a
     // double function) are made double here: 1 in `double x = 1;` must divide as 1.0.
     private readonly HashSet<int> _doubleLocals = new();
+    // Every local the function declares, for its slot names: _locals forgets a block's own once
+    // the block ends.
+    private readonly List<KeyValuePair<string, int>> _declared = new();
     private bool _returnsDouble;
     private int _currentLine;
     private readonly MemoryStream _codeBuf = new();
@@ -136,6 +139,7 @@ public class Compiler
         // after them.
         foreach (var p in f.Params) _locals[p.Name] = _localCount++;
         _doubleLocals.Clear();
+        _declared.Clear();
         _returnsDouble = f.ReturnType == "double";
         _currentLine = f.Line;
         for (int i = 0; i < f.Params.Count; i++)
@@ -169,7 +173,7 @@ public class Compiler
         for (int i = 0; i < names.Length; i++) names[i] = "";
         if (_locals != null)
         {
-            foreach (var kv in _locals)
+            foreach (var kv in _locals.Concat(_declared))
             {
                 // The bounds check keeps a slot outside 0.._localCount-1 from throwing; such an
                 // entry is skipped.
@@ -235,8 +239,14 @@ public class Compiler
         switch (s)
         {
             case BlockStmt b:
+            {
+                // A block's declarations end with it: after it, a name it shadowed means the outer
+                // local or the global again.
+                var outer = new Dictionary<string, int>(_locals!);
                 foreach (var st in b.Stmts) EmitStmt(st);
+                _locals = outer;
                 break;
+            }
             case VarDeclStmt vd:
                 foreach (var dv in vd.Decls)
                 {
@@ -244,6 +254,7 @@ public class Compiler
                     // one.
                     int slot = _localCount++;
                     _locals![dv.Name] = slot;
+                    _declared.Add(new(dv.Name, slot));
                     if (vd.Type == "double" && !dv.IsArray) _doubleLocals.Add(slot);
                     if (dv.IsArray)
                     {
@@ -465,12 +476,16 @@ public class Compiler
                     }
                     else
                     {
-                        // compound: need arr[i] current value too.
-                        // Stack: push arr, push i, push arr, push i, LOAD_INDEX, push v, op, STORE_INDEX
+                        // compound: need arr[i] current value too. The index is evaluated once and
+                        // kept in a fresh local slot, so a side effect such as i++ runs once.
+                        // Stack: push arr, push i (kept), push arr, load i, LOAD_INDEX, push v, op, STORE_INDEX
+                        int indexSlot = _localCount++;
                         EmitExpr(lhsIdx.Target);
                         EmitExpr(lhsIdx.Index);
+                        Emit(OpCode.DUP);
+                        Emit(OpCode.STORE_LOCAL); _w.Write((ushort)indexSlot);
                         EmitExpr(lhsIdx.Target);
-                        EmitExpr(lhsIdx.Index);
+                        Emit(OpCode.LOAD_LOCAL); _w.Write((ushort)indexSlot);
                         Emit(OpCode.LOAD_INDEX);
                         EmitExpr(a.Value);
                         switch (a.Op)

@@ -127,18 +127,23 @@ public class Lexer
         {
             isDouble = true;
             _pos++;
-            // "1e" with no digits after it still sets isDouble, and double.Parse then throws
-            // FormatException instead of LexException.
             if (_pos < _src.Length && (_src[_pos] == '+' || _src[_pos] == '-')) _pos++;
             while (_pos < _src.Length && char.IsDigit(_src[_pos])) _pos++;
         }
         string lit = _src[start.._pos];
         // InvariantCulture keeps '.' as the decimal point whatever the host culture, so "1.5"
-        // parses to 1.5 everywhere.
-        if (isDouble) return new Token(TokenType.Double, lit, double.Parse(lit, System.Globalization.CultureInfo.InvariantCulture), 0, _line, col);
-        // int.Parse throws OverflowException for literals above int.MaxValue, e.g. "3000000000",
-        // even in recover mode.
-        return new Token(TokenType.Int, lit, 0, int.Parse(lit), _line, col);
+        // parses to 1.5 everywhere. "1e" with no exponent digits, or an int above int.MaxValue
+        // such as "3000000000", is an error like an unexpected char, and lexes as 0 in recover mode.
+        double dv = 0;
+        int iv = 0;
+        if (isDouble ? !double.TryParse(lit, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out dv)
+                     : !int.TryParse(lit, out iv))
+        {
+            if (!_recover) throw new LexException($"Invalid number '{lit}'", _line, col);
+            Errors.Add(new CompileError(_line, col, $"Invalid number '{lit}'", "error"));
+        }
+        if (isDouble) return new Token(TokenType.Double, lit, dv, 0, _line, col);
+        return new Token(TokenType.Int, lit, 0, iv, _line, col);
     }
 
     private Token ReadString()

@@ -341,13 +341,9 @@ public class Parser
         ExprNode? v = null;
         if (!Check(TokenType.Semi))
         {
-            // "return(x);" and "return x;" give the same node. "return();" gives a null value, the
-            // same as "return;".
-            if (Match(TokenType.LParen))
-            {
-                if (!Check(TokenType.RParen)) v = ParseTernary();
-                Expect(TokenType.RParen, ")");
-            }
+            // "return(x);" and "return x;" give the same node, and "return (a) * b;" parses whole.
+            // "return();" gives a null value, the same as "return;".
+            if (Check(TokenType.LParen) && Peek(1).Type == TokenType.RParen) { Advance(); Advance(); }
             else v = ParseTernary();
         }
         Expect(TokenType.Semi, ";");

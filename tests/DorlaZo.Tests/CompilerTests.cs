@@ -50,6 +50,10 @@ public class CompilerTests
         var lexer = new Lexer("int x = 1;\nstring s = \"open;\n", recover: true);
         var tokens = lexer.Tokenize();
         Assert.Contains(lexer.Errors, e => e.Line == 2);
+        lexer = new Lexer("int ok = 1;\ndouble e = 1e;\n", recover: true);
+        Assert.Equal(TokenType.Eof, lexer.Tokenize()[^1].Type);
+        Assert.Equal([2], lexer.Errors.Select(e => e.Line));
+        Assert.Throws<LexException>(() => new Lexer("double e = 1e;").Tokenize());
 
         var parser = new Parser(new Lexer("int f() { return 1 }\nint ok;\ndouble g( { }\n").Tokenize(), recover: true);
         parser.ParseProgram();

@@ -44,6 +44,7 @@ public class VmTests
             double d;
             int Fib(int n) { if (n < 2) return n; return Fib(n - 1) + Fib(n - 2); }
             double Half(double v) { return v / 2; }
+            int Sq(int v) { return (v + 1) * 2; }
             int start()
             {
                int i = 0;
@@ -56,13 +57,17 @@ public class VmTests
                d = 7 / 2.0;
                double h = 1;
                Print(s + sum + " " + Fib(10) + " " + p.x + " " + p.y + " " + pts[1].y + " " + d + " " + (7 % 3) + " " + (1 < 2) + " " + (i > 2 && i < 5) + " " + (-7 / 2) + " " + Half(5) + " " + h / 4);
+               int j = 0;
+               a[j++] += 10;
+               { int sum = 100; double d = 9; }
+               Print("" + a[0] + " " + j + " " + sum + " " + d + " " + Sq(2) + " " + MarketInfo(Symbol(), 11) * 100000 + " " + MarketInfo(Symbol(), 12));
                return 0;
             }
             """);
 
         await vm.RunTickAsync();
 
-        Assert.Equal(["PRINT n=13 55 7 3 2.5 3.5 1 true false -3 2.5 0.25"], log);
+        Assert.Equal(["PRINT n=13 55 7 3 2.5 3.5 1 true false -3 2.5 0.25", "PRINT 10 1 13 3.5 6 1 5"], log);
     }
 
     [Fact]
