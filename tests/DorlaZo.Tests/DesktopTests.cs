@@ -66,6 +66,28 @@ public class DesktopTests
         Assert.Equal(("EURUSD", "Buy", 0.2, 1.1002, "half"), (order.Symbol, order.Type, order.Lots, order.OpenPrice, order.Comment));
         Assert.Equal([(7, 1.1, (double?)0.1)], ctx.Closed);
         Assert.Equal(["2500 1.0995"], log);
+
+        var unknownType = new Mql4ExpertAdvisor(Mql4ExpertAdvisor.CompileSource(
+            "int start() { Print(OrderSend(Symbol(), 9, 0.1, Ask, 3, 0, 0, \"x\"), \" \", GetLastError()); return 0; }"), "Bad", "EURUSD", "H1");
+        unknownType.Context.LogSink = (_, msg) => log.Add(msg);
+        await unknownType.OnInitAsync(ctx);
+        await unknownType.OnTickAsync(quote, ctx);
+        Assert.Single(ctx.Orders);
+        Assert.Equal("-1 3", log[^1]);
+    }
+
+    [Fact]
+    public async Task MaCrossoverHoldsOnePositionUntilItsOrderCloses()
+    {
+        var ea = new MovingAverageCrossoverEA("EURUSD", "M5", fast: 1, slow: 2);
+        var ctx = new TestContext();
+        async Task Bars(params double[] closes) { foreach (var c in closes) await ea.OnBarAsync(new Bar { Close = c }, ctx); }
+
+        await Bars(1, 1, 2, 1); // a cross up, then a cross down while the buy is open
+        Assert.Equal(["Buy"], ctx.Orders.Select(o => o.Type));
+        ctx.Orders.Clear();
+        await Bars(2);
+        Assert.Equal(["Buy"], ctx.Orders.Select(o => o.Type));
     }
 
     private sealed class TestContext : ITradingContext
@@ -91,7 +113,7 @@ public class DesktopTests
     [Fact]
     public void Mql4FormatterIndentsSpacesOperatorsKeepsUnaryMinusAndCountsBracesBeforeAComment()
     {
-        var src = "int Sign(int x){\nif(x<0){ /* negative\n      values */\nreturn -1;\n}\nswitch(x){\ncase -1:\nx=x*2;break;\ndefault:\nreturn x+1;\n}\nreturn 0;\n}";
+        var src = "int Sign(int x){\nif(x<0){ /* negative\n      values */\nreturn -1;\n}\nswitch(x){\ncase -1:\nx=x*2;break;\ndefault:\nreturn x+1;\n}\nreturn 0;\n}\nint Box::Area(){return w*h;}";
 
         Assert.Equal("""
             int Sign(int x) {
@@ -107,6 +129,7 @@ public class DesktopTests
                }
                return 0;
             }
+            int Box::Area() { return w * h; }
 
             """.Replace("\r\n", "\n"), Mql4Formatter.Format(src));
     }

@@ -16,7 +16,8 @@ public class MovingAverageCrossoverEA : IExpertAdvisor
     private readonly double _lots;
     private double? _prevFast, _prevSlow;
     /// <summary>
-    /// Nothing in this class ever assigns this, so the open-position checks below always pass.
+    /// The ticket of the position this EA opened, kept while the order is open, so a cross opens
+    /// no second position beside it.
     /// </summary>
     private int? _currentTicket;
     public string Name    => "MA Crossover";
@@ -52,10 +53,13 @@ public class MovingAverageCrossoverEA : IExpertAdvisor
             // a change of side triggers, not staying above or below.
             bool crossUp   = _prevFast <= _prevSlow && fast > slow;
             bool crossDown = _prevFast >= _prevSlow && fast < slow;
+            if (_currentTicket.HasValue && ctx.OpenOrders.All(o => o.Ticket != _currentTicket)) _currentTicket = null;
+            int ticket = 0;
             if (crossUp && !_currentTicket.HasValue)
-                await ctx.PlaceOrderAsync(Symbol, "Buy",  _lots, 0, 0, 0, "MA cross up");
+                ticket = await ctx.PlaceOrderAsync(Symbol, "Buy",  _lots, 0, 0, 0, "MA cross up");
             else if (crossDown && !_currentTicket.HasValue)
-                await ctx.PlaceOrderAsync(Symbol, "Sell", _lots, 0, 0, 0, "MA cross dn");
+                ticket = await ctx.PlaceOrderAsync(Symbol, "Sell", _lots, 0, 0, 0, "MA cross dn");
+            if (ticket > 0) _currentTicket = ticket;
         }
         // The previous values are stored only after a full window, so the first full bar never
         // signals.
@@ -95,9 +99,12 @@ public class ExpertAdvisorHost
         // Attaching a duplicate key is a no-op, and OnInitAsync does not run a second time.
         if (_attached.ContainsKey(key)) return;
         _attached[key] = ea;
-        AttachedList.Add(new AttachedEaInfo(key, ea.Name, ea.Symbol, ea.Timeframe));
+        var info = new AttachedEaInfo(key, ea.Name, ea.Symbol, ea.Timeframe);
+        AttachedList.Add(info);
         var ctx = new TradingContext(this);
-        try { await ea.OnInitAsync(ctx); } catch { /* EA init failure shouldn't crash host */ }
+        // An EA whose init fails does not stay attached, and its caller gets the error.
+        try { await ea.OnInitAsync(ctx); }
+        catch { _attached.TryRemove(key, out _); AttachedList.Remove(info); throw; }
     }
 
     public async Task DetachAsync(string key)
@@ -113,19 +120,21 @@ public class ExpertAdvisorHost
     public async Task DispatchTickAsync(Quote quote)
     {
         var ctx = new TradingContext(this);
-        // Exceptions from one EA are swallowed so the other EAs still receive the tick.
-        foreach (var (_, ea) in _attached)
+        // Exceptions from one EA are logged and go no further, so the other EAs still receive the tick.
+        foreach (var (key, ea) in _attached)
             if (ea.Symbol == quote.Symbol)
-                try { await ea.OnTickAsync(quote, ctx); } catch { }
+                try { await ea.OnTickAsync(quote, ctx); } catch (Exception ex) { LogFailure(key, ex); }
     }
 
     public async Task DispatchBarAsync(string symbol, string timeframe, Bar bar)
     {
         var ctx = new TradingContext(this);
-        foreach (var (_, ea) in _attached)
+        foreach (var (key, ea) in _attached)
             if (ea.Symbol == symbol && ea.Timeframe == timeframe)
-                try { await ea.OnBarAsync(bar, ctx); } catch { }
+                try { await ea.OnBarAsync(bar, ctx); } catch (Exception ex) { LogFailure(key, ex); }
     }
+
+    private static void LogFailure(string key, Exception ex) => Console.Error.WriteLine($"EA {key}: {ex.Message}");
 
     private class TradingContext : ITradingContext
     {

@@ -93,9 +93,9 @@ public class ApiService
     public async Task<Order[]> GetHistoryAsync(long login, DateTime from, DateTime to)
     {
         // The round-trip "O" format keeps the DateTime Kind, so UTC values carry "Z" and local
-        // values carry their offset.
-        var f = from.ToString("O");
-        var t = to.ToString("O");
+        // values carry their offset, escaped so that its '+' is not read as a space.
+        var f = Uri.EscapeDataString(from.ToString("O"));
+        var t = Uri.EscapeDataString(to.ToString("O"));
         return await _http.GetFromJsonAsync<Order[]>($"/api/orders/history?login={login}&from={f}&to={t}") ?? Array.Empty<Order>();
     }
 
@@ -109,11 +109,17 @@ public class ApiService
     {
         // The logout call is made only when a refresh token exists. Its response status is not
         // checked, and the local tokens and header are cleared either way.
-        if (RefreshToken != null)
-            await _http.PostAsJsonAsync("/api/auth/logout", new { refreshToken = RefreshToken });
-        AccessToken = null;
-        RefreshToken = null;
-        _http.DefaultRequestHeaders.Authorization = null;
+        try
+        {
+            if (RefreshToken != null)
+                await _http.PostAsJsonAsync("/api/auth/logout", new { refreshToken = RefreshToken });
+        }
+        finally
+        {
+            AccessToken = null;
+            RefreshToken = null;
+            _http.DefaultRequestHeaders.Authorization = null;
+        }
     }
 
     // --- AI assistant ---

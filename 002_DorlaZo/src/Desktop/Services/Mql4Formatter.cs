@@ -149,6 +149,12 @@ public static class Mql4Formatter
                 toks.Add(new Tok { Text = code[i..j], K = Kind.Num });
                 i = j;
             }
+            else if (c == ':' && i + 1 < n && code[i + 1] == ':')
+            {
+                // The scope operator stays one token and, like ".", takes no spaces.
+                toks.Add(new Tok { Text = "::", K = Kind.Punct });
+                i += 2;
+            }
             else if ("()[]{},;.".IndexOf(c) >= 0)
             {
                 toks.Add(new Tok { Text = c.ToString(), K = Kind.Punct });
@@ -232,7 +238,7 @@ public static class Mql4Formatter
                     "{" => Role.Openbrace,
                     ")" or "]" or "}" => Role.Close,
                     "," or ";" => Role.Comma,
-                    "." => Role.Dot,
+                    "." or "::" => Role.Dot,
                     _ => Role.Operand, // "other"
                 };
                 pre = SpaceBeforePunct(prev, text);
@@ -247,7 +253,7 @@ public static class Mql4Formatter
     private static string SpaceBeforePunct(Role prev, string t)
     {
         // Dots are never spaced on either side, so "obj.field" and "1 .5" collapse.
-        if (t == "." || prev == Role.Dot) return "";
+        if (t == "." || t == "::" || prev == Role.Dot) return "";
         if (t == "}")
             return prev == Role.None || prev == Role.Openbrace ? "" : " ";
         if (t == ")" || t == "]" || t == "," || t == ";") return "";
@@ -306,14 +312,23 @@ public static class Mql4Formatter
 
         foreach (var raw in rawLines)
         {
+            string? head = null;
             if (inBlock)
             {
-                result.Add(raw.TrimEnd());
-                if (raw.IndexOf("*/", StringComparison.Ordinal) >= 0) inBlock = false;
-                blanks = 0;
-                continue;
+                int close = raw.IndexOf("*/", StringComparison.Ordinal);
+                if (close < 0 || raw[(close + 2)..].Trim() == "")
+                {
+                    result.Add(raw.TrimEnd());
+                    if (close >= 0) inBlock = false;
+                    blanks = 0;
+                    continue;
+                }
+                // Code after the comment's end is laid out, and its braces counted, like any
+                // other line's; the comment's end stays in front of it.
+                head = raw[..(close + 2)];
             }
-            var m = MaskLine(raw);
+            var m = MaskLine(head == null ? raw : raw[head.Length..]);
+            if (head != null) { m.Text = PH_A + m.Store.Count.ToString() + PH_B + " " + m.Text; m.Store.Add(head.Trim()); }
             // A line that is only the opening of a block comment stays verbatim; code before a "/*"
             // is laid out like any other line.
             if (m.OpensBlock && raw.TrimStart().StartsWith("/*")) { result.Add(raw.TrimEnd()); inBlock = true; blanks = 0; continue; }

@@ -392,7 +392,9 @@ public static class Mql4Intellisense
             char c = text[i];
             // The scan walks right to left, so a closing ')' or ']' opens a nested group and its
             // matching opener closes it; commas inside nested groups are not counted.
-            if (c == ')' || c == ']') depth++;
+            // A string literal is skipped whole, so commas and parens inside it are not counted.
+            if (c == '"') { do i--; while (i > 0 && (text[i] != '"' || text[i - 1] == '\\')); }
+            else if (c == ')' || c == ']') depth++;
             else if (c == '[') { if (depth > 0) depth--; }
             else if (c == '(') { if (depth == 0) break; depth--; }
             else if (c == ',' && depth == 0) commas++;

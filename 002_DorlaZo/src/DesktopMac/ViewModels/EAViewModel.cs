@@ -68,7 +68,8 @@ public partial class EAViewModel : ObservableObject
     private async Task Attach()
     {
         if (CreateEa() is not { } ea) return;
-        await _host.AttachAsync(ea);
+        try { await _host.AttachAsync(ea); }
+        catch (Exception ex) { StatusText = $"{ea.Name} failed to start: {ex.Message}"; return; }
         StatusText = $"{ea.Name} attached to {ea.Symbol} {ea.Timeframe}";
     }
 

@@ -258,7 +258,8 @@ public partial class MainViewModel : ObservableObject
             ? new Mql4ExpertAdvisor(program, name, symbol, tf)
             : new MovingAverageCrossoverEA(symbol, tf);
         _ticksToActiveEa = 0;
-        await _host.AttachAsync(ea);
+        try { await _host.AttachAsync(ea); }
+        catch (Exception ex) { MT4Status = $"{ea.Name} failed to start: {ex.Message}"; }
     }
 
     [RelayCommand]

@@ -80,6 +80,7 @@ public partial class EaStudioWindow : Window
 
     private void HideHover()
     {
+        _hoverSeq++;
         if (_hoverPopup != null) _hoverPopup.IsOpen = false;
     }
 }

@@ -85,22 +85,21 @@ public partial class EaStudioWindow : Window
             vm.SyncSymbol(main.Symbol);
             vm.SyncTimeframe(main.Timeframe);
         }
-        // Main window events are only hooked once the window has opened.
-        Opened += (_, _) =>
+        EventHandler<string> onWeek = (_, week) =>
         {
-            main.WeekToggled += (_, week) =>
-            {
-                // DataContext is re-checked on each event because it can be replaced after
-                // construction.
-                if (DataContext is EaStudioViewModel inner)
-                    inner.SyncTimeframe(week);
-            };
-            main.SymbolChanged += (_, symbol) =>
-            {
-                if (DataContext is EaStudioViewModel inner)
-                    inner.SyncSymbol(symbol);
-            };
+            // DataContext is re-checked on each event because it can be replaced after
+            // construction.
+            if (DataContext is EaStudioViewModel inner)
+                inner.SyncTimeframe(week);
         };
+        EventHandler<string> onSymbol = (_, symbol) =>
+        {
+            if (DataContext is EaStudioViewModel inner)
+                inner.SyncSymbol(symbol);
+        };
+        // Main window events are only hooked once the window has opened, and let go when it closes.
+        Opened += (_, _) => { main.WeekToggled += onWeek; main.SymbolChanged += onSymbol; };
+        Closed += (_, _) => { main.WeekToggled -= onWeek; main.SymbolChanged -= onSymbol; };
     }
 
     private static TextBlock MonoText(string path, double fontSize, int column)

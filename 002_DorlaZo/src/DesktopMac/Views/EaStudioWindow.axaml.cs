@@ -32,6 +32,8 @@ public partial class EaStudioWindow : Window
     // Hover tooltip.
     private Popup? _hoverPopup;
     private TextBlock? _hoverText;
+    // Counts hovers and hides, so an evaluation that returns after either shows nothing.
+    private int _hoverSeq;
 
     // Intellisense: completion / signature-help windows.
     private AvaloniaEdit.CodeCompletion.CompletionWindow? _completionWindow;
@@ -562,7 +564,9 @@ public partial class EaStudioWindow : Window
             // While paused the engine evaluates the word; otherwise only static docs are shown.
             if (_vm.IsPaused)
             {
+                int seq = ++_hoverSeq;
                 var val = await _vm.HoverEvalAsync(word);
+                if (seq != _hoverSeq) return;
                 if (val is null)
                 {
                     HideHover();

@@ -32,6 +32,9 @@ public static class Builtins
             "FREEZELEVEL","LABOR","MARGINREQUIRED","CLOSEBY_ALLOWED","MAIN","SIGNAL",
             "PLUSDI","MINUSDI","GATORJAW","GATORTEETH","GATORLIPS","TENKANSEN"})
             RegisterConst("MODE_" + n, 0);
+        // The modes MarketInfo and the indicator lines read keep their MQL4 values.
+        RegisterConst("MODE_BID", 9); RegisterConst("MODE_ASK", 10); RegisterConst("MODE_POINT", 11);
+        RegisterConst("MODE_DIGITS", 12); RegisterConst("MODE_SPREAD", 13); RegisterConst("MODE_SIGNAL", 1);
         // Register builtins
         RegisterBuiltins();
     }
@@ -78,7 +81,7 @@ public static class Builtins
             return mark switch
             {
                 9 => Result(vm.Bid), 10 => Result(vm.Ask), 13 => Result((vm.Ask - vm.Bid) * Math.Pow(10, vm.Digits)),
-                16 => Result(Math.Pow(10, -vm.Digits)), 17 => Result(vm.Digits), _ => Result(0.0)
+                11 => Result(Math.Pow(10, -vm.Digits)), 12 => Result(vm.Digits), _ => Result(0.0)
             };
         });
         // Bars
@@ -146,8 +149,8 @@ public static class Builtins
         Register("IntegerToString", (vm, a) => Result(AsInt(a,0).ToString()));
         Register("DoubleToStr", (vm, a) => { int digits = a.Length > 1 ? AsInt(a, 1) : 8; return Result(AsDouble(a, 0).ToString("F" + digits.ToString(), CultureInfo.InvariantCulture)); });
         Register("DoubleToString", (vm, a) => { double v=AsDouble(a,0); int digits=a.Length>1?AsInt(a,1):4; return Result(v.ToString("F" + digits.ToString(), CultureInfo.InvariantCulture)); });
-        Register("StrToDouble", (vm, a) => Result(double.Parse(AsString(a,0), CultureInfo.InvariantCulture)));
-        Register("StrToInteger", (vm, a) => Result(int.Parse(AsString(a,0))));
+        Register("StrToDouble", (vm, a) => Result(AsDouble(a, 0)));
+        Register("StrToInteger", (vm, a) => Result(AsInt(a, 0)));
         Register("StringLen", (vm, a) => Result(AsString(a,0).Length));
     }
 }

@@ -137,8 +137,14 @@ namespace DorlaZo.Desktop.EA.Mql4
             switch (s)
             {
                 case BlockStmt bs:
+                {
+                    // A block's declarations end with it: after it, a name it shadowed means the
+                    // outer local or the global again.
+                    var outer = new Dictionary<string, int>(_locals);
                     foreach (var st in bs.Stmts) CompileStmt(st);
+                    _locals = outer;
                     break;
+                }
                 case VarDeclStmt vd:
                     foreach (var (n, init) in vd.Decls)
                     {

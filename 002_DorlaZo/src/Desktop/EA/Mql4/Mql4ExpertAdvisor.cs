@@ -40,8 +40,8 @@ public class Mql4ExpertAdvisor : IExpertAdvisor
         // code calling OrderSend there can already reach the backend.
         _ctx.PlaceOrderImpl = async (sym, op, lots, price, sl, tp, comment) =>
         {
-            // Maps the script's numeric order type to a backend side name; any unknown code is
-            // sent as a market Buy.
+            // Maps the script's numeric order type to a backend side name; an unknown code sends
+            // nothing and OrderSend gives -1 with ERR_INVALID_TRADE_PARAMETERS.
             var side = op switch
             {
                 0 => "Buy",
@@ -50,7 +50,7 @@ public class Mql4ExpertAdvisor : IExpertAdvisor
                 3 => "SellLimit",
                 4 => "BuyStop",
                 5 => "SellStop",
-                _ => "Buy",
+                _ => throw new KeyNotFoundException($"Unknown order type {op}"),
             };
             return await ctx.PlaceOrderAsync(sym, side, lots, price, sl, tp, comment);
         };

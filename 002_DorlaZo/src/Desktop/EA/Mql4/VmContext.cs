@@ -52,7 +52,7 @@ namespace DorlaZo.Desktop.EA.Mql4
         /// text gives -1.
         /// </summary>
         public int SelOrderType => Sel == null ? -1
-            : Sel.Type switch { "Buy" => 0, "Buy_Limit" => 1, "Sell" => 2, "Sell_Limit" => 3, "Buy_Stop" => 4, "Sell_Stop" => 5, _ => -1 };
+            : Sel.Type switch { "Buy" => 0, "Sell" => 1, "Buy_Limit" => 2, "Sell_Limit" => 3, "Buy_Stop" => 4, "Sell_Stop" => 5, _ => -1 };
 
         /// OrderSelect(index, SELECT_BY_POS, MODE_TRADES)
         public bool OrderSelect(int index, int select)
