@@ -179,15 +179,15 @@ public static class Builtins
         Register("OrderDelete", async (ctx, a) => await ctx.OrderCloseAsync(AsInt(a, 0), 0, 0));
         Register("GetLastError", (ctx, _) => Ret(ctx.GetLastErrorAndReset()));
         Register("IsTradeContextBusy", (ctx, _) => Ret(ctx.IsTradeContextBusy()));
-        Const("__const_ERR_NO_ERROR", 0);          // MQL4 trade error codes
-        Const("__const_ERR_INVALID_STOPS", 130);
-        Const("__const_ERR_INVALID_TRADE_VOLUME", 131);
-        Const("__const_ERR_MARKET_CLOSED", 132);
-        Const("__const_ERR_TRADE_NOT_ALLOWED", 133);
-        Const("__const_ERR_NOT_ENOUGH_MONEY", 134);
-        Const("__const_ERR_OFF_QUOTES", 136);
-        Const("__const_ERR_REQUOTE", 138);
-        Const("__const_ERR_TRADE_CONTEXT_BUSY", 146);
+        Const("__const_ERR_NO_ERROR", Mt4Error.ERR_NO_ERROR);          // MQL4 trade error codes
+        Const("__const_ERR_INVALID_STOPS", Mt4Error.ERR_INVALID_STOPS);
+        Const("__const_ERR_INVALID_TRADE_VOLUME", Mt4Error.ERR_INVALID_TRADE_VOLUME);
+        Const("__const_ERR_MARKET_CLOSED", Mt4Error.ERR_MARKET_CLOSED);
+        Const("__const_ERR_TRADE_NOT_ALLOWED", Mt4Error.ERR_TRADE_NOT_ALLOWED);
+        Const("__const_ERR_NOT_ENOUGH_MONEY", Mt4Error.ERR_NOT_ENOUGH_MONEY);
+        Const("__const_ERR_OFF_QUOTES", Mt4Error.ERR_OFF_QUOTES);
+        Const("__const_ERR_REQUOTE", Mt4Error.ERR_REQUOTE);
+        Const("__const_ERR_TRADE_CONTEXT_BUSY", Mt4Error.ERR_TRADE_CONTEXT_BUSY);
 
         // ---- Account info (MQL4 account functions) ---------------------------------
         Register("AccountBalance", (ctx, _) => Ret(ctx.AccountBalance));

@@ -26,8 +26,8 @@ public class VmContext
     }
 
     // Indicator plots (for custom indicators)
-    public readonly double[] Plots = new double[8];
-    public readonly bool[] PlotSet = new bool[8];
+    public readonly double[] Plots = new double[MaxPlots];
+    public readonly bool[] PlotSet = new bool[MaxPlots];
 
     public void SetPlot(int index, double value)
     {
@@ -117,7 +117,7 @@ public class VmContext
         // block therefore only ever releases a lock this call acquired.
         if (!TradeContextLock.TryEnter(AccountLogin))
         {
-            SetLastError(146); // ERR_TRADE_CONTEXT_BUSY
+            SetLastError(Mt4Error.ERR_TRADE_CONTEXT_BUSY);
             return -1;
         }
         // The lock stays held across the awaited broker call. A second trade on the same account
@@ -136,7 +136,7 @@ public class VmContext
         if (CloseOrderImpl is null) return false;
         if (!TradeContextLock.TryEnter(AccountLogin))
         {
-            SetLastError(146); // ERR_TRADE_CONTEXT_BUSY
+            SetLastError(Mt4Error.ERR_TRADE_CONTEXT_BUSY);
             return false;
         }
         try { return await CloseOrderImpl(ticket, lots, price); }
@@ -152,7 +152,7 @@ public class VmContext
         if (ModifyOrderImpl is null) return false;
         if (!TradeContextLock.TryEnter(AccountLogin))
         {
-            SetLastError(146); // ERR_TRADE_CONTEXT_BUSY
+            SetLastError(Mt4Error.ERR_TRADE_CONTEXT_BUSY);
             return false;
         }
         try { return await ModifyOrderImpl(ticket, price, sl, tp); }
