@@ -228,7 +228,7 @@ public static class Builtins
         Register("DoubleToString", (ctx, a) =>
         {
             var d = AsDouble(a, 0);
-            // DoubleToString defaults to 8 decimals, but DoubleToStr at 199 defaults to 4. Both
+            // DoubleToString defaults to 8 decimals, but DoubleToStr below defaults to 4. Both
             // use invariant formatting, so the decimal point is always '.'.
             var prec = a.Length > 1 ? AsInt(a, 1) : 8;
             return Ret(d.ToString("F" + prec, CultureInfo.InvariantCulture));

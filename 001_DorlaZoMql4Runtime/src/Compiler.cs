@@ -734,12 +734,11 @@ public class Compiler
 
     private int Intern(string s)
     {
-        var key = (object)s;
         // Keys compare by string value, so equal strings share one constant slot.
-        if (_constPool.TryGetValue(key, out int idx)) return idx;
+        if (_constPool.TryGetValue(s, out int idx)) return idx;
         idx = _prog.Constants.Count;
         _prog.Constants.Add(s);
-        _constPool[key] = idx;
+        _constPool[s] = idx;
         return idx;
     }
 

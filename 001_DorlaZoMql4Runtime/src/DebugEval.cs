@@ -48,9 +48,8 @@ namespace DorlaZo.Mql4Runtime
                 // alone would decide the result.
                 object v = ctx.ParseOr();
                 ctx.ExpectEnd();
-                var ok = new DebugEvalResult(true, Format(v), Infer(v), null);
-                ok.Raw = v;          // structured value for the debugger's drill-down
-                return ok;
+                // Raw keeps the structured value for the debugger's drill-down.
+                return new DebugEvalResult(true, Format(v), Infer(v), null) { Raw = v };
             }
             catch (EvalException e)
             {
@@ -510,7 +509,7 @@ namespace DorlaZo.Mql4Runtime
                 // function call.
                 if (_i < _s.Length && _s[_i] == '(')
                 {
-                    // functions are out of scope for the watch/evaluate MVP.
+                    // function calls are not evaluated in watches.
                     throw new EvalException("function calls are not allowed in watch expressions ('" + id + "')");
                 }
                 // Literals are checked before scope lookup, so a scope variable named true or

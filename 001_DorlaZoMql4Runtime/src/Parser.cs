@@ -1,5 +1,3 @@
-using DorlaZo.Mql4Runtime;
-
 namespace DorlaZo.Mql4Runtime;
 
 /// <summary>

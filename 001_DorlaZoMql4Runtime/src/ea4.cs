@@ -5,18 +5,18 @@ using System.Text;
 
 namespace DorlaZo.Mql4Runtime;
 
-/// <summary>Sinnbild für eine aus .ea4 geladene Funktion: Einstiegs­offset im Code-Block plus Anzahl lokaler Slots.</summary>
+/// <summary>A function of an .ea4 program: its entry offset in the code block and its number of local slots.</summary>
 public class Ea4Function
 {
     public string Name { get; set; } = "";
     public int ParamCount { get; set; }
     public int LocalCount { get; set; }
     public int EntryOffset { get; set; }
-    /// <summary>Namen der lokalen Slots der Funktion.</summary>
+    /// <summary>Names of the function's local slots.</summary>
     public List<string> LocalNames { get; } = new();
 }
 
-/// <summary>Minimales Modell einer globalen Variablen/extern: Name, Typ, Slot-Position und Initialwert.</summary>
+/// <summary>A global or extern variable: name, type, slot and initial value.</summary>
 public class Ea4Global
 {
     public string Name { get; set; } = "";
@@ -26,7 +26,7 @@ public class Ea4Global
     public object? InitValue { get; set; }
 }
 
-/// <summary>Compiliertes MQL4-Programm: Konstantenpool, Funktionsliste und der ausführbare Code-Block. Line-Map koppelt jede Bytecode-Befehlsadresse wieder an die Zeile im .mq4 Quellcode.</summary>
+/// <summary>A compiled MQL4 program: constant pool, function list and the executable code block. The line map ties each instruction offset back to its line in the .mq4 source.</summary>
 public class Ea4Program
 {
     /// <summary>
@@ -39,7 +39,7 @@ public class Ea4Program
     public string SourceName { get; set; } = "";
     public List<object> Constants { get; } = new();
     public List<Ea4Function> Functions { get; } = new();
-    /// <summary>Verzeichnis der globalen und `extern`-Variablen.</summary>
+    /// <summary>The global and `extern` variables.</summary>
     public List<Ea4Global> Globals { get; } = new();
     public byte[] Code { get; set; } = Array.Empty<byte>();
     /// <summary>
@@ -50,14 +50,13 @@ public class Ea4Program
     public int DeinitEntryPoint { get; set; } = -1;
     public Dictionary<int, int> LineMap { get; } = new();
 
-    /// <summary>Quellzeilen-Zuordnung eines Bytecode-Offsets — 0, wenn für genau diesen Offset kein Eintrag existiert.</summary>
+    /// <summary>The source line of a bytecode offset — 0 when there is no entry for exactly this offset.</summary>
     public int LineAt(int offset)
     {
-        int best = 0;
-        // Only an exact offset matches. On a miss TryGetValue sets best to 0, so an offset inside
+        // Only an exact offset matches. On a miss TryGetValue sets line to 0, so an offset inside
         // a multi-byte instruction also gives 0.
-        LineMap.TryGetValue(offset, out best);
-        return best;
+        LineMap.TryGetValue(offset, out int line);
+        return line;
     }
 
     /// <summary>
@@ -105,7 +104,7 @@ public class Ea4Program
         foreach (var kv in LineMap) { w.Write(kv.Key); w.Write(kv.Value); }
     }
 
-    /// <summary>Liest sowohl das aktuelle Format (Version 2, mit Slot-Namens­tabellen und Line-Map) als auch die ältere Version 1 — `LocalNames`/`LineMap` fehlen (bleiben leer) bei einer Version-1-Datei.</summary>
+    /// <summary>Reads the current format (version 2, with slot-name tables and line map) and the older version 1, whose `LocalNames`/`LineMap` are missing (left empty).</summary>
     public static Ea4Program Load(Stream s)
     {
         using var r = new BinaryReader(s, Encoding.UTF8, true);
@@ -118,22 +117,19 @@ public class Ea4Program
         bool hasNames = version >= 2;
 
         var prog = new Ea4Program { SourceName = ReadString(r) };
-        int cc = r.ReadUInt16();
-        for (int i = 0; i < cc; i++) prog.Constants.Add(ReadConst(r));
-        int gc = r.ReadUInt16();
-        for (int i = 0; i < gc; i++)
-        {
-            var g = new Ea4Global { Name = ReadString(r), Type = ReadString(r), SlotIndex = r.ReadInt32(), IsExtern = r.ReadBoolean(), InitValue = ReadConst(r) };
-            prog.Globals.Add(g);
-        }
-        int fc = r.ReadUInt16();
-        for (int i = 0; i < fc; i++)
+        int constCount = r.ReadUInt16();
+        for (int i = 0; i < constCount; i++) prog.Constants.Add(ReadConst(r));
+        int globalCount = r.ReadUInt16();
+        for (int i = 0; i < globalCount; i++)
+            prog.Globals.Add(new Ea4Global { Name = ReadString(r), Type = ReadString(r), SlotIndex = r.ReadInt32(), IsExtern = r.ReadBoolean(), InitValue = ReadConst(r) });
+        int funcCount = r.ReadUInt16();
+        for (int i = 0; i < funcCount; i++)
         {
             var f = new Ea4Function
             {
                 Name = ReadString(r), ParamCount = r.ReadUInt16(), LocalCount = r.ReadUInt16(), EntryOffset = r.ReadInt32(),
             };
-            if (hasNames) { int nc = r.ReadUInt16(); for (int j = 0; j < nc; j++) f.LocalNames.Add(ReadString(r)); }
+            if (hasNames) { int nameCount = r.ReadUInt16(); for (int j = 0; j < nameCount; j++) f.LocalNames.Add(ReadString(r)); }
             prog.Functions.Add(f);
         }
         prog.EntryPoint = r.ReadInt32();
@@ -145,9 +141,9 @@ public class Ea4Program
         prog.Code = r.ReadBytes(codeLen);
         if (hasNames)
         {
-            int lc = r.ReadInt32();
+            int lineCount = r.ReadInt32();
             // A repeated offset keeps the last line read rather than throwing.
-            for (int i = 0; i < lc; i++) { var k = r.ReadInt32(); var v = r.ReadInt32(); prog.LineMap[k] = v; }
+            for (int i = 0; i < lineCount; i++) { var offset = r.ReadInt32(); prog.LineMap[offset] = r.ReadInt32(); }
         }
         return prog;
     }
