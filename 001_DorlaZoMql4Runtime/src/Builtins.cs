@@ -66,10 +66,6 @@ public static class Builtins
         Const("__const_MODE_SIGNAL", 1);
         Const("__const_MODE_UPPER", 1);             // iBands bands
         Const("__const_MODE_LOWER", 2);
-        // A repeat registration keeps the index from the first one and replaces the implementation
-        // with the same value.
-        Const("__const_MODE_TRADES", 0);
-        Const("__const_MODE_HISTORY", 1);
         Const("__const_PRICE_CLOSE", 0);            // iMA applied prices
         Const("__const_PRICE_OPEN", 1);
         Const("__const_PRICE_HIGH", 2);
