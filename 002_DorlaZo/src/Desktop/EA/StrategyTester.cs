@@ -90,6 +90,6 @@ public class StrategyTester
             }
             return Task.CompletedTask;
         }
-        public Task ModifyOrderAsync(int t, double sl, double tp, int trailing = 0) => Task.CompletedTask;
+        public Task ModifyOrderAsync(int ticket, double sl, double tp, int trailing = 0) => Task.CompletedTask;
     }
 }

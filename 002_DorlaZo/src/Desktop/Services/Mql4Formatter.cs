@@ -13,14 +13,14 @@ namespace DorlaZo.Desktop.Services;
 public static class Mql4Formatter
 {
     // ---- string/comment masking -------------------------------------------
-    private const char PH_A = '\uE000';
-    private const char PH_B = '\uE001';
+    private const char PH_OPEN = '\uE000';
+    private const char PH_CLOSE = '\uE001';
 
     private static MaskResult MaskLine(string line)
     {
         var sb = new StringBuilder();
         var store = new List<string>();
-        string Put(string lit) { int m = store.Count; store.Add(lit); return PH_A + m.ToString() + PH_B; }
+        string Put(string lit) { int m = store.Count; store.Add(lit); return PH_OPEN + m.ToString() + PH_CLOSE; }
         bool opensBlock = false;
         int i = 0, n = line.Length;
         while (i < n)
@@ -72,7 +72,7 @@ public static class Mql4Formatter
         return new MaskResult { Text = sb.ToString(), Store = store, OpensBlock = opensBlock };
     }
 
-    private static readonly Regex PhRe = new(PH_A + @"(\d+)" + PH_B, RegexOptions.Compiled);
+    private static readonly Regex PhRe = new(PH_OPEN + @"(\d+)" + PH_CLOSE, RegexOptions.Compiled);
 
     private static string Restore(string text, List<string> store) => PhRe.Replace(text, m =>
     {
@@ -100,7 +100,7 @@ public static class Mql4Formatter
     private struct Tok
     {
         public string Text;
-        public Kind K;
+        public Kind Kind;
     }
 
     private static List<Tok> Tokenize(string code)
@@ -111,19 +111,19 @@ public static class Mql4Formatter
         {
             char c = code[i];
             if (char.IsWhiteSpace(c)) { i++; continue; }
-            if (c == PH_A)
+            if (c == PH_OPEN)
             {
-                // A missing PH_B makes the placeholder token run to the end of the code.
-                int j = code.IndexOf(PH_B, i);
+                // A missing PH_CLOSE makes the placeholder token run to the end of the code.
+                int j = code.IndexOf(PH_CLOSE, i);
                 int end = j < 0 ? n : j + 1;
-                toks.Add(new Tok { Text = code[i..end], K = Kind.Ph });
+                toks.Add(new Tok { Text = code[i..end], Kind = Kind.Ph });
                 i = end;
             }
             else if (IsIdentStart(c))
             {
                 int j = i + 1;
                 while (j < n && IsIdentPart(code[j])) j++;
-                toks.Add(new Tok { Text = code[i..j], K = Kind.Word });
+                toks.Add(new Tok { Text = code[i..j], Kind = Kind.Word });
                 i = j;
             }
             else if (IsDigit(c) || (c == '.' && i + 1 < n && IsDigit(code[i + 1])))
@@ -146,18 +146,18 @@ public static class Mql4Formatter
                         while (j < n && IsDigit(code[j])) j++;
                     }
                 }
-                toks.Add(new Tok { Text = code[i..j], K = Kind.Num });
+                toks.Add(new Tok { Text = code[i..j], Kind = Kind.Num });
                 i = j;
             }
             else if (c == ':' && i + 1 < n && code[i + 1] == ':')
             {
                 // The scope operator stays one token and, like ".", takes no spaces.
-                toks.Add(new Tok { Text = "::", K = Kind.Punct });
+                toks.Add(new Tok { Text = "::", Kind = Kind.Punct });
                 i += 2;
             }
             else if ("()[]{},;.".IndexOf(c) >= 0)
             {
-                toks.Add(new Tok { Text = c.ToString(), K = Kind.Punct });
+                toks.Add(new Tok { Text = c.ToString(), Kind = Kind.Punct });
                 i++;
             }
             else
@@ -172,12 +172,12 @@ public static class Mql4Formatter
                 }
                 if (matched.Length > 0)
                 {
-                    toks.Add(new Tok { Text = matched, K = Kind.Op });
+                    toks.Add(new Tok { Text = matched, Kind = Kind.Op });
                     i += matched.Length;
                 }
                 else
                 {
-                    toks.Add(new Tok { Text = c.ToString(), K = Kind.Other });
+                    toks.Add(new Tok { Text = c.ToString(), Kind = Kind.Other });
                     i++;
                 }
             }
@@ -214,15 +214,15 @@ public static class Mql4Formatter
             string text = t.Text;
             Role role;
             string pre;
-            if (t.K == Kind.Ph || t.K == Kind.Word || t.K == Kind.Num)
+            if (t.Kind == Kind.Ph || t.Kind == Kind.Word || t.Kind == Kind.Num)
             {
                 // After "return" and "case" an operator is unary, as after a control keyword.
-                role = t.K == Kind.Word && (CONTROL_PAREN_KW.Contains(text) || text is "return" or "case") ? Role.Ctrlkw : Role.Operand;
+                role = t.Kind == Kind.Word && (CONTROL_PAREN_KW.Contains(text) || text is "return" or "case") ? Role.Ctrlkw : Role.Operand;
                 // No space is added after "(", "[", "." or a prefix unary operator, nor at the
                 // start of the line. For example, "f(-x)" keeps "-x" together.
                 pre = prev == Role.None || prev == Role.Open || prev == Role.Dot || prev == Role.Preunop ? "" : " ";
             }
-            else if (t.K == Kind.Op)
+            else if (t.Kind == Kind.Op)
             {
                 role = ClassifyOp(text, prev);
                 // A postfix operator attaches to the preceding token with no space.
@@ -307,7 +307,7 @@ public static class Mql4Formatter
         var rawLines = src.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n');
         var result = new List<string>();
         bool inBlock = false;
-        var switchDepths = new List<bool>();
+        var openBraces = new List<bool>();
         int blanks = 0;
 
         foreach (var raw in rawLines)
@@ -328,7 +328,7 @@ public static class Mql4Formatter
                 head = raw[..(close + 2)];
             }
             var m = MaskLine(head == null ? raw : raw[head.Length..]);
-            if (head != null) { m.Text = PH_A + m.Store.Count.ToString() + PH_B + " " + m.Text; m.Store.Add(head.Trim()); }
+            if (head != null) { m.Text = PH_OPEN + m.Store.Count.ToString() + PH_CLOSE + " " + m.Text; m.Store.Add(head.Trim()); }
             // A line that is only the opening of a block comment stays verbatim; code before a "/*"
             // is laid out like any other line.
             if (m.OpensBlock && raw.TrimStart().StartsWith("/*")) { result.Add(raw.TrimEnd()); inBlock = true; blanks = 0; continue; }
@@ -360,9 +360,9 @@ public static class Mql4Formatter
             // Leading "}" characters dedent the line itself before it is emitted. For example, at
             // depth 2, "} else {" is written at level 1.
             foreach (char c in spaced) { if (c == '}') leading++; else break; }
-            int switchDepth = switchDepths.Count;
-            int level = Math.Max(0, switchDepth - leading);
-            bool inSwitch = switchDepth > 0 && switchDepths[switchDepth - 1];
+            int depth = openBraces.Count;
+            int level = Math.Max(0, depth - leading);
+            bool inSwitch = depth > 0 && openBraces[depth - 1];
             bool isCase = CaseLabelRe.IsMatch(spaced);
             // Statements inside a switch sit one level deeper than the case labels, which stay at
             // the brace level.
@@ -378,12 +378,12 @@ public static class Mql4Formatter
                 {
                     // Only the first "{" on a line starting with "switch" marks a switch block.
                     // Any other brace pushes false.
-                    switchDepths.Add(switchHeader && first);
+                    openBraces.Add(switchHeader && first);
                     first = false;
                 }
-                else if (c == '}' && switchDepths.Count > 0)
+                else if (c == '}' && openBraces.Count > 0)
                 {
-                    switchDepths.RemoveAt(switchDepths.Count - 1);
+                    openBraces.RemoveAt(openBraces.Count - 1);
                 }
             }
         }

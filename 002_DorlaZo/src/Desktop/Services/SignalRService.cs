@@ -18,7 +18,7 @@ public class SignalRService
     private HubConnection? _quoteHub;
     private HubConnection? _tradingHub;
     private readonly ApiService _api;
-    private string _baseUrl => _api.BaseUrl;
+    private string BaseUrl => _api.BaseUrl;
 
     // ── Events ──────────────────────────────────────────────────
 
@@ -44,7 +44,7 @@ public class SignalRService
 
         // Quote hub
         _quoteHub = new HubConnectionBuilder()
-            .WithUrl($"{_baseUrl}/hubs/quotes", opts =>
+            .WithUrl($"{BaseUrl}/hubs/quotes", opts =>
                 opts.AccessTokenProvider = () => Task.FromResult(token))
             .WithAutomaticReconnect()
             .Build();
@@ -62,7 +62,7 @@ public class SignalRService
 
         // Trading hub — JWT auth
         _tradingHub = new HubConnectionBuilder()
-            .WithUrl($"{_baseUrl}/hubs/trading", opts =>
+            .WithUrl($"{BaseUrl}/hubs/trading", opts =>
                 opts.AccessTokenProvider = () => Task.FromResult(token))
             .WithAutomaticReconnect()
             .Build();
