@@ -50,7 +50,7 @@ public partial class MainViewModel : ObservableObject
     public string Timeframe => SelectedPairTab?.Timeframe ?? "H1";
     public event EventHandler<string>? SymbolChanged;
     /// <summary>Raised with the new timeframe when the selected tab's timeframe changes.</summary>
-    public event EventHandler<string>? WeekToggled;
+    public event EventHandler<string>? TimeframeChanged;
 
     public MainViewModel(ApiService api, SignalRService signalR, ExpertAdvisorHost host)
     {
@@ -164,7 +164,7 @@ public partial class MainViewModel : ObservableObject
         if (SelectedPairTab is not { } tab) return;
         tab.Timeframe = timeframe;
         OnPropertyChanged(nameof(Timeframe));
-        WeekToggled?.Invoke(this, timeframe);
+        TimeframeChanged?.Invoke(this, timeframe);
         _ticksToActiveEa = 0;
         UpdateMt4Status();
         if (LeftChart.SelectedPair == tab) await LeftChart.LoadAsync();

@@ -4,7 +4,7 @@ using DorlaZo.DesktopMac.ViewModels;
 
 namespace DorlaZo.DesktopMac.Views;
 
-/// <summary>일반 차트를 새 창에서 여는 Window.</summary>
+/// <summary>A window that opens a plain chart on its own.</summary>
 public partial class ChartWindow : Window
 {
     public ChartWindow()

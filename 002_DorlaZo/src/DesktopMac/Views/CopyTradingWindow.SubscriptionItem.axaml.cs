@@ -14,7 +14,7 @@ namespace DorlaZo.DesktopMac.Views;
 public partial class CopyTradingWindow : Window
 {
     /// <summary>
-    /// 订阅列表的行模板。
+    /// The subscription list's row template.
     /// </summary>
     public static FuncDataTemplate<object> SubscriptionItemTemplate { get; } =
         new FuncDataTemplate<object>((_, _) => BuildSubscriptionItem());

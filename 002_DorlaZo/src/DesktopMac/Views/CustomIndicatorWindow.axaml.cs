@@ -54,7 +54,7 @@ public partial class CustomIndicatorWindow : Window
         // This removes the previous run's lines before drawing the new result.
         p.Clear();
 
-        int color = 0;
+        int colorIndex = 0;
         foreach (CustomIndicatorPlot plot in result.Plots)
         {
             var xs = new List<double>();
@@ -71,10 +71,10 @@ public partial class CustomIndicatorWindow : Window
             var scatter = p.Add.Scatter(xs.ToArray(), ys.ToArray());
             // The colour advances only for lines actually drawn, so a skipped empty plot uses no
             // colour; a seventh line reuses the first.
-            scatter.Color = Color.FromHex(PlotColors[color % PlotColors.Length]);
+            scatter.Color = Color.FromHex(PlotColors[colorIndex % PlotColors.Length]);
             scatter.MarkerSize = 0;
             scatter.LineWidth = 1.5f;
-            color++;
+            colorIndex++;
         }
         p.Axes.AutoScale();
         avaPlot.Refresh();

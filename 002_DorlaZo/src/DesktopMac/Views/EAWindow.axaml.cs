@@ -7,8 +7,8 @@ using DorlaZo.Desktop.EA;
 namespace DorlaZo.DesktopMac.Views;
 
 /// <summary>
-/// 算法交易 (EA) 管理窗口, 暗色主题.
-/// 顶部 Attached EAs 表 (Detach), 中部 Attach New EA 表单, 右侧 Strategy Tester.
+/// Algorithmic trading (EA) manager window, dark theme.
+/// Attached EAs table (Detach) at the top, Attach New EA form in the middle, Strategy Tester on the right.
 /// </summary>
 public partial class EAWindow : Window
 {

@@ -85,12 +85,12 @@ public partial class EaStudioWindow : Window
             vm.SyncSymbol(main.Symbol);
             vm.SyncTimeframe(main.Timeframe);
         }
-        EventHandler<string> onWeek = (_, week) =>
+        EventHandler<string> onTimeframe = (_, timeframe) =>
         {
             // DataContext is re-checked on each event because it can be replaced after
             // construction.
             if (DataContext is EaStudioViewModel inner)
-                inner.SyncTimeframe(week);
+                inner.SyncTimeframe(timeframe);
         };
         EventHandler<string> onSymbol = (_, symbol) =>
         {
@@ -98,8 +98,8 @@ public partial class EaStudioWindow : Window
                 inner.SyncSymbol(symbol);
         };
         // Main window events are only hooked once the window has opened, and let go when it closes.
-        Opened += (_, _) => { main.WeekToggled += onWeek; main.SymbolChanged += onSymbol; };
-        Closed += (_, _) => { main.WeekToggled -= onWeek; main.SymbolChanged -= onSymbol; };
+        Opened += (_, _) => { main.TimeframeChanged += onTimeframe; main.SymbolChanged += onSymbol; };
+        Closed += (_, _) => { main.TimeframeChanged -= onTimeframe; main.SymbolChanged -= onSymbol; };
     }
 
     private static TextBlock MonoText(string path, double fontSize, int column)

@@ -22,7 +22,7 @@ namespace DorlaZo.DesktopMac.Views
 
             var summaryText = new TextBlock
             {
-                FontFamily = new FontFamily("Menlo,Consolas"),
+                FontFamily = new FontFamily(MonoFont),
                 FontSize = 11,
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 Foreground = FindBrush("TextPrimaryBrush")
@@ -43,7 +43,7 @@ namespace DorlaZo.DesktopMac.Views
 
             var headerText = new TextBlock
             {
-                FontFamily = new FontFamily("Menlo,Consolas"),
+                FontFamily = new FontFamily(MonoFont),
                 FontSize = 11,
                 Foreground = FindBrush("TextPrimaryBrush")
             };
@@ -59,7 +59,7 @@ namespace DorlaZo.DesktopMac.Views
                 {
                     var lineText = new TextBlock
                     {
-                        FontFamily = new FontFamily("Menlo,Consolas"),
+                        FontFamily = new FontFamily(MonoFont),
                         FontSize = 10,
                         Foreground = FindBrush("TextSecondaryBrush")
                     };

@@ -572,17 +572,17 @@ public partial class EaStudioWindow : Window
                     HideHover();
                     return;
                 }
-                ShowHover($"{word} = {val.Value.Item1}  ({val.Value.Item2})");
+                ShowHover($"{word} = {val.Value.value}  ({val.Value.type})");
             }
             else
             {
-                var doc2 = DorlaZo.DesktopMac.Shared.Mql4Intellisense.HoverDoc(word);
-                if (doc2 is null)
+                var hoverDoc = Mql4Intellisense.HoverDoc(word);
+                if (hoverDoc is null)
                 {
                     HideHover();
                     return;
                 }
-                ShowHover(doc2);
+                ShowHover(hoverDoc);
             }
         }
         catch { HideHover(); }

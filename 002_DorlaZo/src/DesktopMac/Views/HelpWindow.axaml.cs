@@ -28,7 +28,7 @@ public partial class HelpWindow : Window
     /// <summary>
     /// Falls back to gray when the key is missing or isn't a brush.
     /// </summary>
-    private IBrush B(string key) =>
+    private IBrush FindBrush(string key) =>
         this.TryFindResource(key, out var r) && r is IBrush br ? br : Brushes.Gray;
 
     // ---------- nav ----------
@@ -59,7 +59,7 @@ public partial class HelpWindow : Window
 
         NavPanel.Children.Add(CatHeader($"Results ({results.Count})"));
         if (results.Count == 0)
-            NavPanel.Children.Add(new TextBlock { Text = "No articles match.", Foreground = B("TextMutedBrush"), FontSize = 12, Margin = new Thickness(6, 4, 0, 0) });
+            NavPanel.Children.Add(new TextBlock { Text = "No articles match.", Foreground = FindBrush("TextMutedBrush"), FontSize = 12, Margin = new Thickness(6, 4, 0, 0) });
         foreach (var a in results) NavPanel.Children.Add(NavButton(a));
     }
 
@@ -77,7 +77,7 @@ public partial class HelpWindow : Window
     private TextBlock CatHeader(string text) => new()
     {
         Text = text, FontWeight = FontWeight.Bold, FontSize = 11,
-        Foreground = B("TextMutedBrush"), Margin = new Thickness(6, 10, 0, 4)
+        Foreground = FindBrush("TextMutedBrush"), Margin = new Thickness(6, 10, 0, 4)
     };
 
     private Button NavButton(HelpArticle a)
@@ -87,7 +87,7 @@ public partial class HelpWindow : Window
             Content = a.Title,
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
-            Foreground = B("TextPrimaryBrush"),
+            Foreground = FindBrush("TextPrimaryBrush"),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Left,
             Padding = new Thickness(8, 5),
@@ -106,11 +106,11 @@ public partial class HelpWindow : Window
         ArticlePanel.Children.Add(new TextBlock
         {
             Text = a.Title, FontSize = 19, FontWeight = FontWeight.Bold,
-            Foreground = B("TextPrimaryBrush"), Margin = new Thickness(0, 0, 0, 4), TextWrapping = TextWrapping.Wrap
+            Foreground = FindBrush("TextPrimaryBrush"), Margin = new Thickness(0, 0, 0, 4), TextWrapping = TextWrapping.Wrap
         });
         ArticlePanel.Children.Add(new TextBlock
         {
-            Text = a.Summary, FontSize = 13, Foreground = B("TextMutedBrush"),
+            Text = a.Summary, FontSize = 13, Foreground = FindBrush("TextMutedBrush"),
             Margin = new Thickness(0, 0, 0, 16), TextWrapping = TextWrapping.Wrap
         });
 
@@ -122,18 +122,18 @@ public partial class HelpWindow : Window
                 ArticlePanel.Children.Add(new TextBlock
                 {
                     Text = block.H, FontSize = 13, FontWeight = FontWeight.Bold,
-                    Foreground = B("AccentBrush"), Margin = new Thickness(0, 8, 0, 6), TextWrapping = TextWrapping.Wrap
+                    Foreground = FindBrush("AccentBrush"), Margin = new Thickness(0, 8, 0, 6), TextWrapping = TextWrapping.Wrap
                 });
 
             if (block.P != null)
-                ArticlePanel.Children.Add(Para(block.P, B("TextPrimaryBrush"), new Thickness(0, 0, 0, 8)));
+                ArticlePanel.Children.Add(Para(block.P, FindBrush("TextPrimaryBrush"), new Thickness(0, 0, 0, 8)));
 
             if (block.Steps != null)
             {
                 // Numbering restarts at 1 for each block's steps.
                 int n = 1;
                 foreach (var s in block.Steps)
-                    ArticlePanel.Children.Add(Para($"{n++}.  {s}", B("TextPrimaryBrush"), new Thickness(12, 2, 0, 2)));
+                    ArticlePanel.Children.Add(Para($"{n++}.  {s}", FindBrush("TextPrimaryBrush"), new Thickness(12, 2, 0, 2)));
             }
 
             if (block.Tip != null)
@@ -142,7 +142,7 @@ public partial class HelpWindow : Window
             if (block.Where != null)
                 ArticlePanel.Children.Add(new TextBlock
                 {
-                    Text = "📍 Where: " + block.Where, FontSize = 11, Foreground = B("TextMutedBrush"),
+                    Text = "📍 Where: " + block.Where, FontSize = 11, Foreground = FindBrush("TextMutedBrush"),
                     Margin = new Thickness(0, 2, 0, 8), TextWrapping = TextWrapping.Wrap
                 });
         }
@@ -157,13 +157,13 @@ public partial class HelpWindow : Window
     private Border TipBox(string text) => new()
     {
         Background = new SolidColorBrush(Color.Parse("#1A3B82F6")),
-        BorderBrush = B("AccentBrush"),
+        BorderBrush = FindBrush("AccentBrush"),
         BorderThickness = new Thickness(3, 0, 0, 0),
         Padding = new Thickness(10, 8),
         Margin = new Thickness(0, 6, 0, 8),
         Child = new TextBlock
         {
-            Text = "💡 " + text, Foreground = B("TextPrimaryBrush"), FontSize = 12,
+            Text = "💡 " + text, Foreground = FindBrush("TextPrimaryBrush"), FontSize = 12,
             TextWrapping = TextWrapping.Wrap, LineHeight = 18
         }
     };

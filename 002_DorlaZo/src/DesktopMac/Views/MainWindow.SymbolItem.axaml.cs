@@ -5,7 +5,6 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using DorlaZo.DesktopMac.ViewModels;
 
@@ -18,7 +17,7 @@ public partial class MainWindow : Window
         // Alpha 0 keeps the button transparent while still filling its area for hit testing.
         var button = new Button
         {
-            Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
+            Background = Brushes.Transparent,
             BorderThickness = new Thickness(0, 0, 0, 0),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Left,
