@@ -12,8 +12,6 @@ namespace DorlaZo.DesktopMac.Views;
 
 public partial class EaStudioWindow : Window
 {
-    private const string WatchFont = "Menlo,Consolas";
-
     private Control BuildWatchItem()
     {
         // The fixed 18-unit second column holds the remove button for both layouts.
@@ -98,7 +96,7 @@ public partial class EaStudioWindow : Window
     {
         var text = new TextBlock();
         text.Bind(TextBlock.TextProperty, new Binding(path));
-        text.FontFamily = new FontFamily(WatchFont);
+        text.FontFamily = new FontFamily(MonoFont);
         text.FontSize = fontSize;
         // A null key leaves the foreground unset so a binding can supply it; a missing resource
         // also yields null.
